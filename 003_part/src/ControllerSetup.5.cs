@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using FlightDevices;
+using static FlightDevices;
 
 internal partial class ControllerSetup : Form {
     void RebuildHotasList()

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using FlightDevices;
+using static FlightDevices;
 
 internal partial class ControllerSetup : Form {
     // Schematic only: HOTAS work needs nothing installed, so a prepared game is not required.

@@ -10,7 +10,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
-using FlightDevices;
+using static FlightDevices;
 
 internal partial class ControllerSetup : Form
 {

@@ -10,7 +10,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-using FlightDevices;
+using static FlightDevices;
 
 partial class ControllerSetup : System.Windows.Forms.Form
 {

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using FlightDevices;
+using static FlightDevices;
 
 partial class ControllerSetup : Form
     {
