@@ -1,0 +1,19 @@
+-- Stand-in for the game-side command wheel script (zzz_fotg_wheel-sct.lua) that the engine runs.
+-- No engine runs here: only its presence counts (Setup's package check, the bridge's launch
+-- check, ControllerSetup's save check). The real script and WheelBridge talk through two files in
+-- <prefs>\data\players:
+--   fotg-wheel-input.txt (written by WheelBridge, read by this script), one line:
+--     seq|buttons|right_x|right_y|left_x|left_y|slot|unix_ms|tap_seq|tap_dir|pitch|yaw|roll|throttle|flight_mask
+--     (slot -1 and zeros when the controller is inactive).
+--   fotg-wheel-state.txt (written by this script, read by WheelBridge every 150 ms), one line of
+--     '|'-separated fields: MODE|GAME_STATE[|key=value...]
+--     MODE is FLIGHT or MENU (anything else means WAIT); GAME_STATE the engine state name, e.g.
+--     GS_STATE_MAIN_MENU or GS_STATE_INITIAL_PLAYER_SELECT; wheel=1 while the wheel is open;
+--     dialog=<n>, n > 0 while a dialog is shown; missionkey=<name>|missionseq=<n> asks the
+--     bridge for one key tap per new sequence number (names: 0-9, log, fleet, fleet_page, enter,
+--     mouse_mode, link_guns, link_torpedoes, shield_front, targeting_computer, power_shields,
+--     power_lasers, power_engines).
+--     Example: FLIGHT|GS_STATE_GAME_PLAY|wheel=1|dialog=0|missionkey=log|missionseq=12
+--   When the bridge launched the game, a state file older than one second before the bridge
+--   started is left over from an earlier run and ignored.
+-- The player's settings are in zz_fotg_wheel_config-sct.lua (FotGWheelConfig), beside this file.
