@@ -211,7 +211,7 @@ internal static class Installer
             string allowed = Path.GetFullPath(modRoot).TrimEnd('\\');
             // Guard before the recursive delete: the target must sit under GamepadMods and be
             // named FotG_Gamepad_Wheel, or nothing is removed.
-            if (!fullDst.StartsWith(allowed + @"\", StringComparison.OrdinalIgnoreCase) || !String.Equals(Path.GetFileName(fullDst), "FotG_Gamepad_Wheel", StringComparison.OrdinalIgnoreCase)) throw new InstallException("The add-on destination did not resolve inside GamepadMods.");
+            if (!fullDst.StartsWith(allowed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !String.Equals(Path.GetFileName(fullDst), "FotG_Gamepad_Wheel", StringComparison.OrdinalIgnoreCase)) throw new InstallException("The add-on destination did not resolve inside GamepadMods.");
             Directory.Delete(fullDst, true); }
         CopyTree(source, dst);
         if (preservedTable != null) File.WriteAllBytes(table, preservedTable);
@@ -274,7 +274,7 @@ internal static class Installer
         foreach (string name in LauncherNames.Concat(LegacyNames))
         {
             string target = Path.GetFullPath(Path.Combine(root, name));
-            if (!target.StartsWith(root + @"\", StringComparison.OrdinalIgnoreCase)) throw new InstallException("Launcher path escaped the selected game folder.");
+            if (!target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InstallException("Launcher path escaped the selected game folder.");
             // Launcher backups share the add-on backup folder, created here if no earlier backup
             // made it.
             if (File.Exists(target)) { if (previous == null) previous = Path.Combine(backup, Stamp()); Directory.CreateDirectory(previous); File.Copy(target, Path.Combine(previous, name), true); }
