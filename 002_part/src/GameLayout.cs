@@ -2,13 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 
-sealed class EngineInfo {
-    public string Folder;
-    public string Exe;
-    public bool Sdl3;
-    public string Label;
-}
-
 static class GameLayout {
     /// <summary>
     /// A kn_portable folder marks a portable game root.

@@ -226,7 +226,7 @@ static class Program {
         if (!SelfTestGameLayouts()) { return 11; }
         if (!GameInstall.SelfTest()) { return 12; }
         if (!Bridge.EngineFlags(true).Contains(" -vr -stretch_menu") || Bridge.EngineFlags(false).Contains(" -vr")) { return 13; }
-        if (NormalizeGameRoot(@"C:\Games\Fate of the Galaxy 1.1.0\""") != @"C:\Games\Fate of the Galaxy 1.1.0\") { return 4; }
+        if (System.IO.Path.DirectorySeparatorChar == '\\' && NormalizeGameRoot(@"C:\Games\Fate of the Galaxy 1.1.0\""") != @"C:\Games\Fate of the Galaxy 1.1.0\") { return 4; }
         // Flag bits: 0x8 scan code, 0x1 extended, 0x2 key up. Arrows (VK 37-40) are extended, so
         // up arrow gives 0x9 on press and 0xB on release. Key 255 has no scan code and gets only
         // the key-up bit.

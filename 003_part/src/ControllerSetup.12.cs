@@ -26,26 +26,16 @@ internal partial class ControllerSetup : Form
         layout.Controls.Add(LabelText("LONG PRESS", 9, Ink), 2, 1);
         var taps = new ComboBox[TapButtons.Length]; var holds = new ComboBox[TapButtons.Length];
         var useHolds = new CheckBox { Text = "Use long presses", Checked = holdEnabled, Dock = DockStyle.Fill, ForeColor = Ink, BackColor = Night };
-        Action refresh = () =>
-        {
-            for (int i = 0; i < TapButtons.Length; i++)
-            {
-                // Rows without a long-press combo have a label there instead and a null slot in
-                // holds.
-                if (holds[i] == null) continue;
-                // A long press is disabled when long presses are off, for Y, or when the quick
-                // action's Native names one of HoldButtons.
-                int taken = Array.IndexOf(HoldButtons, taps[i].SelectedItem is ButtonAction ? ((ButtonAction)taps[i].SelectedItem).Native : null);
-                bool y = TapButtons[i] == "Y"; holds[i].Enabled = useHolds.Checked && taken < 0 && !y;
-            }
-        };
+        // HoldEditor keeps the controls and the form's fields in step.
+        var editor = new HoldEditor { form = this, taps = taps, holds = holds, useHolds = useHolds };
+        editor.refresh = editor.RefreshHolds; editor.capture = editor.Capture;
         for (int i = 0; i < TapButtons.Length; i++)
         {
             layout.Controls.Add(LabelText(TapButtons[i], 11, Ink), 0, i + 2);
             var combo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Surface, ForeColor = Ink, MaxDropDownItems = 20 };
             foreach (var action in ButtonActions) combo.Items.Add(action);
-            combo.SelectedIndex = Array.FindIndex(ButtonActions, a => a.Native == DefaultTapActions[i]);
-            if (combo.SelectedIndex < 0) combo.SelectedIndex = Array.FindIndex(ButtonActions, a => a.Native == DefaultTapActions[i]);
+            combo.SelectedIndex = Array.FindIndex(ButtonActions, a => a.Id == DefaultTapActions[i]);
+            if (combo.SelectedIndex < 0) combo.SelectedIndex = Array.FindIndex(ButtonActions, a => a.Id == DefaultTapActions[i]);
             taps[i] = combo; layout.Controls.Add(combo, 1, i + 2);
             // Buttons missing from HoldButtons get a text label and keep holds[i] null. Code below
             // must null-check holds.
@@ -56,12 +46,12 @@ internal partial class ControllerSetup : Form
                 var hold = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Surface, ForeColor = Ink, MaxDropDownItems = 20 };
                 // Held actions are excluded, so a long press cannot itself be a hold action.
                 foreach (var action in ButtonActions.Where(a => !a.Held)) hold.Items.Add(action);
-                var items = hold.Items.Cast<ButtonAction>().ToList(); int no = items.FindIndex(a => a.Native == "none");
+                var items = hold.Items.Cast<ButtonAction>().ToList(); int no = items.FindIndex(a => a.Id == "none");
                 // If "none" is not offered, the first item is selected.
                 hold.SelectedIndex = no < 0 ? 0 : no;
                 // Only rows with a long-press combo re-run refresh when their quick action
                 // changes.
-                holds[i] = hold; layout.Controls.Add(hold, 2, i + 2); combo.SelectedIndexChanged += (s, e) => refresh();
+                holds[i] = hold; layout.Controls.Add(hold, 2, i + 2); combo.SelectedIndexChanged += editor.OnTapChanged;
             }
         }
         var thresholdPanel = Grid(3, 1);
@@ -75,7 +65,7 @@ internal partial class ControllerSetup : Form
         thresholdPanel.Controls.Add(duration, 1, 0);
         thresholdPanel.Controls.Add(LabelText("ms to count as a long press. A button with a long press runs its quick action on release.", 9, Ink), 2, 0);
         layout.Controls.Add(thresholdPanel, 0, 10); layout.SetColumnSpan(thresholdPanel, 3);
-        useHolds.CheckedChanged += (s, e) => { refresh(); };
+        useHolds.CheckedChanged += editor.OnUseHoldsChanged;
         var r3Default = new CheckBox { Text = "Hold R3 for mouse movement (N); tap R3 for next subsystem. Custom R3 long press overrides this.", Checked = r3MouseHoldEnabled, Dock = DockStyle.Fill, ForeColor = Ink, BackColor = Night };
         layout.Controls.Add(r3Default, 0, 11); layout.SetColumnSpan(r3Default, 3);
         var rbDefault = new CheckBox { Text = "Tap RB to cycle primary bank; hold RB to change ship mode. Custom RB long press overrides this.", Checked = rbModeHoldEnabled, Dock = DockStyle.Fill, ForeColor = Ink, BackColor = Night };
@@ -83,68 +73,23 @@ internal partial class ControllerSetup : Form
         var l3Default = new CheckBox { Text = "Hold L3: link guns (E)", Checked = l3GunHoldEnabled, Dock = DockStyle.Fill, ForeColor = Ink, BackColor = Night };
         var lbDefault = new CheckBox { Text = "Hold LB: link torpedoes (Q)", Checked = lbTorpedoHoldEnabled, Dock = DockStyle.Fill, ForeColor = Ink, BackColor = Night };
         layout.Controls.Add(l3Default, 1, 13); layout.Controls.Add(lbDefault, 2, 13);
-        Action refreshDuration = () => { duration.Enabled = useHolds.Checked; l3Default.Enabled = true; lbDefault.Enabled = true; };
-        r3Default.CheckedChanged += (s, e) => r3MouseHoldEnabled = r3Default.Checked;
-        rbDefault.CheckedChanged += (s, e) => rbModeHoldEnabled = rbDefault.Checked;
-        l3Default.CheckedChanged += (s, e) => l3GunHoldEnabled = l3Default.Checked;
-        lbDefault.CheckedChanged += (s, e) => lbTorpedoHoldEnabled = lbDefault.Checked;
-        useHolds.CheckedChanged += (s, e) => { refreshDuration(); }; refreshDuration();
+        editor.r3Default = r3Default; editor.rbDefault = rbDefault; editor.l3Default = l3Default; editor.lbDefault = lbDefault; editor.duration = duration;
+        editor.refreshDuration = editor.RefreshDuration;
+        r3Default.CheckedChanged += editor.OnR3Toggled; rbDefault.CheckedChanged += editor.OnRbToggled;
+        l3Default.CheckedChanged += editor.OnL3Toggled; lbDefault.CheckedChanged += editor.OnLbToggled;
+        useHolds.CheckedChanged += editor.OnHoldsToggled; editor.RefreshDuration();
         var actions = Grid(3, 1);
         for (int i = 0; i < 3; i++) actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3f));
-        // Defaults turn R3 and RB holds on and L3 and LB holds off.
-        actions.Controls.Add(ActionButton("Reset to defaults", () => { useHolds.Checked = true; for (int i = 0; i < TapButtons.Length; i++) { taps[i].SelectedIndex = Array.FindIndex(ButtonActions, a => a.Native == DefaultTapActions[i]); if (holds[i] != null) holds[i].SelectedIndex = 0; } r3Default.Checked = true; rbDefault.Checked = true; l3Default.Checked = false; lbDefault.Checked = false; }), 0, 0);
+        actions.Controls.Add(ActionButton("Reset to defaults", editor.ResetDefaults), 0, 0);
         actions.Controls.Add(ActionButton("Reserve wheel buttons", () => { ReserveWheelButtons(); }), 1, 0);
         actions.Controls.Add(ActionButton("Save button actions", () => { SaveMacroConfig(); }), 2, 0);
         layout.Controls.Add(actions, 0, 14); layout.SetColumnSpan(actions, 3);
-        // Any edit to a combo, checkbox or the threshold marks the status as changed.
-        bool loading = false; Action capture = () => macroStatus.Text = "TOP-SHELF BINDS ACTIVE"; foreach (var changed in taps.Concat(holds).Where(c => c != null)) changed.SelectedIndexChanged += (s, e) => { if (!loading) capture(); };
-        foreach (var changed in new[] { useHolds, r3Default, rbDefault, l3Default, lbDefault }) changed.CheckedChanged += (s, e) => { if (!loading) capture(); };
-        duration.ValueChanged += (s, e) => { if (!loading) capture(); };
-        refreshButtonEditor = () =>
-        {
-            ButtonAction action; holdLayerMs = GetLongPressThreshold();
-            TryParseLongPressThreshold(macroStatus == null ? null : macroStatus.Text, out holdLayerMs);
-            if (r3MouseHoldEnabled)
-                TryParseR3MouseHold(macroStatus == null ? null : macroStatus.Text, out r3MouseHoldEnabled);
-            r3Default.Checked = r3MouseHoldEnabled;
-            if (rbModeHoldEnabled)
-                TryParseRBModeHold(macroStatus == null ? null : macroStatus.Text, out rbModeHoldEnabled);
-            rbDefault.Checked = rbModeHoldEnabled;
-            TryParseL3GunHold(macroStatus == null ? null : macroStatus.Text, out l3GunHoldEnabled);
-            TryParseLBTorpedoHold(macroStatus == null ? null : macroStatus.Text, out lbTorpedoHoldEnabled);
-            l3Default.Checked = l3GunHoldEnabled; lbDefault.Checked = lbTorpedoHoldEnabled;
-            // NumericUpDown throws ArgumentOutOfRangeException unless the value is within
-            // 250–1000.
-            duration.Value = holdLayerMs;
-            // Long presses show as on only if enabled and at least one hold button has a saved
-            // custom action.
-            useHolds.Checked = holdEnabled && HoldButtons.Any(button => button != null && GetCustomHoldAction(button, out action));
-            for (int i = 0; i < TapButtons.Length; i++)
-            {
-                if (!GetCustomTapAction(TapButtons[i], out action))
-                    action = ButtonActions.First(candidate => candidate.Native == DefaultTapActions[i]);
-                ButtonAction held;
-                if (i == 0 && l3GunHoldEnabled) held = new ButtonAction("Hold L3: link guns", "$pfire_mode_link_guns_modifier");
-                else if (i == 0 && lbTorpedoHoldEnabled) held = new ButtonAction("Hold LB: link torpedoes", "$pfire_mode_link_torpedos_modifier");
-                else if (i == 3 && r3MouseHoldEnabled) held = new ButtonAction("Hold R3: mouse movement", "mouse_movement");
-                else if (i == 1 && rbModeHoldEnabled) held = new ButtonAction("Hold RB: ship mode", "mode_hold");
-                else if (i < 3 && GetCustomHoldAction(HoldButtons[i], out held)) { }
-                else held = ButtonActions.First(candidate => candidate.Native == "none");
-                // If the saved tap action is not in ButtonActions, the first action is selected
-                // rather than leaving the combo empty.
-                taps[i].SelectedIndex = Math.Max(0, Array.FindIndex(ButtonActions, candidate => candidate.Native == action.Native));
-                if (holds[i] != null)
-                {
-                    // Nonzero codes select a built-in hold entry at index code - 1, capped at
-                    // Count - 2. Zero means the row uses its custom or "none" action.
-                    int nativeHeld = i == 0 ? l3GunHoldEnabled ? 1 : lbTorpedoHoldEnabled ? 2 : 0 : i == 1 ? rbModeHoldEnabled ? 3 : 0 : 0;
-                    // First throws InvalidOperationException if held.Native is not in this list.
-                    // Held actions were filtered out of it, so a held value must be one of the
-                    // non-held actions.
-                    holds[i].SelectedIndex = nativeHeld > 0 ? Math.Min(nativeHeld - 1, holds[i].Items.Count - 2) : holds[i].Items.Cast<ButtonAction>().Select((item, index) => new { item, index }).First(pair => pair.item.Native == held.Native).index;
-                }
-            }
-        };
+        // Any edit to a combo, checkbox or the threshold is captured into the form's fields.
+        foreach (var changed in taps) changed.SelectedIndexChanged += editor.OnTapSelected;
+        foreach (var changed in holds.Where(c => c != null)) changed.SelectedIndexChanged += editor.OnHoldSelected;
+        foreach (var changed in new[] { useHolds, r3Default, rbDefault, l3Default, lbDefault }) changed.CheckedChanged += (s, e) => editor.capture();
+        duration.ValueChanged += editor.OnDurationChanged;
+        refreshButtonEditor = editor.LoadFromForm;
         refreshButtonEditor();
         return new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Surface, Controls = { layout } };
     }
@@ -312,15 +257,15 @@ internal partial class ControllerSetup : Form
         {
             try
             {
-                string setupExe = Updater.Download(info);
+                string setupExe = Updater.DownloadAndExtract(info, delegate { });
                 Action closeForSetup = delegate
                 {
                     // Close first, and ReleaseMutex only after the window is gone: the Setup.exe that
-                    // ShowFile starts ignores a live consoleMutex. Exit, not Close, because
+                    // ShowInExplorer starts ignores a live consoleMutex. Exit, not Close, because
                     // its predicate must never stop this shutdown.
                     Exit();
                     ReleaseMutex();
-                    Updater.ShowFile(setupExe);
+                    Updater.ShowInExplorer(setupExe);
                     Application.Exit();
                 };
                 BeginInvoke((Action)closeForSetup); return;

@@ -1,4 +1,6 @@
 internal partial class ControllerSetup : System.Windows.Forms.Form {
+    static System.Func<HardwareInput, int> fw, gj;
+    static System.Func<HardwareInput, HardwareInput> gi;
     private static int InputCount(HardwareDevice d) {
         return d.Inputs.Count;
     }

@@ -65,14 +65,12 @@ partial class ControllerSetup : System.Windows.Forms.Form
 
             // Data loading grows with devices and assignments, never with
             // inputs: a profile carries bindings, not the inventory.
-            int cursor = 0;
+            var stress = new StressBindings { list = list, inventories = inventories };
             Func<int, FlightAxisBinding> take = count =>
             {
                 // The shared cursor runs out once every input has been handed out. The loop below
                 // then stops binding actions, so small rigs get fewer assignments.
-                if (cursor >= inputs) return null;
-                var b = InputByCursor(inventories, ref cursor, count);
-                return new FlightAxisBinding { DeviceIndex = b.Item1, InputIndex = b.Item2 };
+                return stress.cursor >= inputs ? null : stress.NextButton(count);
             };
             int spread = 0;
             foreach (string action in HotasButtonActions.Keys)
@@ -95,7 +93,7 @@ partial class ControllerSetup : System.Windows.Forms.Form
                 // Every wheel that lands on a device takes its first axis. With one device, all
                 // four wheels share one axis, and an axis-less device such as the button box gets
                 // no wheel binding.
-                var axis = inventories[di].Inputs.FirstOrDefault(i => i.IsAxis);
+                var axis = inventories[di].Inputs.FirstOrDefault(IsAxis);
                 if (axis != null)
                     profile.FlightAxes[wheel] = new FlightAxisBinding { DeviceIndex = di, InputIndex = axis.Index };
                 axisDev++;
@@ -104,7 +102,7 @@ partial class ControllerSetup : System.Windows.Forms.Form
             foreach (string control in HotasPad.WheelOnlyControls.Concat(HotasPad.ButtonBits.Keys))
             {
                 int dev = buttons % list.Length;
-                var button = inventories[dev].Inputs.Where(i => i.IsButton)
+                var button = inventories[dev].Inputs.Where(IsButton)
                     .ElementAtOrDefault((buttons * 7 + 3) % Math.Max(1, list[dev].Buttons));
                 if (button != null)
                     profile.Virtual[control] = new FlightAxisBinding { DeviceIndex = dev, InputIndex = button.Index, Kind = "Button" };
@@ -137,8 +135,7 @@ partial class ControllerSetup : System.Windows.Forms.Form
                     // keeping the tick timings undisturbed.
                     form.hotasTimer.Stop();
                     // What ListHotas hands the session: connected inventories only.
-                    form.hotasSession = new HardwareSession(inventories.Select(d => new HardwareSession.Device
-                    { Identity = HardwareSession.SdlIdentity(d.Sdl.Guid, d.Serial), Inventory = d }).ToList());
+                    form.hotasSession = new HardwareSession(inventories.Select(CreateDemoDevice).ToList());
                     form.prefs = null;
 
                     sw.Restart();
@@ -244,6 +241,7 @@ partial class ControllerSetup : System.Windows.Forms.Form
         }
 
         report.AppendLine("== Over the limits");
+        Func<string, HardwareProfile, string> Over = new ProfileProbe { serializer = serializer }.Check;
         report.AppendLine(Over("17 devices", new HardwareProfile
         {
             SchemaVersion = 2, Backend = "SDL3",

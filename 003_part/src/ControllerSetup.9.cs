@@ -63,7 +63,7 @@ partial class ControllerSetup : Form
                      setup.ShowInTaskbar = false;
                      setup.Show();
                      setup.hotasTimer.Stop();
-                    var sessionDevices = devices.Select(d => new HardwareSession.Device { Guid = d.Guid, Product = d.Name, Instance = d.DeviceIndex, Locator = d.Locator }).ToList();
+                    var sessionDevices = devices.Select(CreateCopiedDemoDevice).ToList();
                     setup.hotasSession = new HardwareSession(sessionDevices);
                     setup.prefs = null;
                      var watch = System.Diagnostics.Stopwatch.StartNew();

@@ -325,9 +325,9 @@ internal partial class ControllerSetup : Form {
     };
     private static readonly string[] SubsystemAliases = new[] { "Engines", "Main Engine", "Weapons", "Weapon Scanner", "Sensors", "Comms", "Navigation", "Shields", "Jump Drive", "Afterburnerr" };
     private static readonly MacroSpec[] DefaultMacros = {
-        new MacroSpec("Flight", "Flight", "target", ""), new MacroSpec("Max throttle", "Engines", "throttle_100", ""),
-        new MacroSpec("Zero throttle", "Engines", "throttle_0", ""), new MacroSpec("Weapons", "attack", "nearest_weapon", ""),
-        new MacroSpec("Countermeasures", "attack", "nearest_countermeasure", ""), new MacroSpec("Comms", "Intel", "galaxy_map", ""),
+        new MacroSpec("Flight", "Flight", "target"), new MacroSpec("Max throttle", "Engines", "throttle_100"),
+        new MacroSpec("Zero throttle", "Engines", "throttle_0"), new MacroSpec("Weapons", "attack", "nearest_weapon"),
+        new MacroSpec("Countermeasures", "attack", "nearest_countermeasure"), new MacroSpec("Comms", "Intel", "galaxy_map"),
     };
     private static readonly string[] LayoutNames = new[] { "Ship Control", "Utility", "Flight", "Combat" };
     private static readonly string[][] LayoutCaptions = new[] {

@@ -253,8 +253,8 @@ sealed class FlightAxisBinding {
 }
 sealed class DeviceLayout {
     public int DeviceIndex { get; set; }
-    public List<LayoutWidget> Widgets { get; set; }
     public string BackgroundImage { get; set; }
+    public List<LayoutWidget> Widgets { get; set; }
 }
 sealed class LayoutWidget {
     public string Kind { get; set; }
