@@ -544,7 +544,7 @@ internal partial class ControllerSetup : Form {
             // separator returns an empty string, and the name check would then always fail.
             string normalized = Path.GetFullPath(wheelModFolder).TrimEnd(Path.DirectorySeparatorChar);
             string name = Path.GetFileName(normalized);
-            if(!string.Equals(name, WheelFolderName, StringComparison.OrdinalIgnoreCase)) {
+            if(!string.Equals(name, WheelFolderName, StringComparison.OrdinalIgnoreCase) && !string.Equals(normalized, Path.GetFullPath(GameInstall.MyModCore(root.Text.Trim())).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) {
                 throw new Exception("Select the FotG_Gamepad_Wheel folder, not the game or Lua subfolder.");
             }
             string tableFolder = Path.Combine(wheelModFolder, "data", "tables", "lua");

@@ -14,7 +14,7 @@ internal partial class ControllerSetup : Form
     Control BuildButtonEditor()
     {
         var layout = Grid(3, 15);
-        layout.Padding = new Padding(16); layout.Dock = DockStyle.Top; layout.Height = 510;
+        layout.Padding = new Padding(16); layout.Dock = DockStyle.Top; layout.Height = 580;
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 70));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
@@ -286,14 +286,15 @@ internal partial class ControllerSetup : Form
         string page = ConsoleAsset.File("Help.html");
         // The file check gives a readable message before Process.Start is tried.
         if (!File.Exists(page)) throw new FileNotFoundException("Help.html is missing. Extract the complete download folder.");
-        Process.Start(new ProcessStartInfo(page) { UseShellExecute = true });
+        // Explorer opens the page in the default browser, as ShowInExplorer starts it.
+        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + page + "\"") { UseShellExecute = true });
     }
 
     void OpenAbout()
     {
         string page = ConsoleAsset.File("About.html");
         if (!File.Exists(page)) throw new FileNotFoundException("About.html is missing. Extract the complete download folder.");
-        Process.Start(new ProcessStartInfo(page) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + page + "\"") { UseShellExecute = true });
     }
 
     Button WindowButton(string text, string accessible, Action action)

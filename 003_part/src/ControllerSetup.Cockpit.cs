@@ -218,7 +218,7 @@ internal partial class ControllerSetup : Form
 
     // Closes the window without the closing events, for the update hand-over.
     void Exit() { Dispose(); }
-    // This build holds no console mutex: Setup.exe waits for the ControllerSetup process, which
-    // ends with Application.Exit.
+    // This build holds no console mutex: Setup.exe refuses while a ControllerSetup process runs,
+    // and this one ends with the Application.Exit that follows.
     static void ReleaseMutex() { }
 }

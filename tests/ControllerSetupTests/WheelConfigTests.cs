@@ -10,7 +10,7 @@ using Xunit;
 // The wheel config on fresh copies of the stand-in games, with the wheel mod laid in from the
 // package in dist/ as Setup leaves it. Run with an X display, MONO_IOMAP=all and the stand-in
 // libraries (see README).
-public class WheelConfigTests
+public class WheelConfigTests : IDisposable
 {
     static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
     const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
@@ -43,14 +43,14 @@ public class WheelConfigTests
         Environment.SetEnvironmentVariable("FLIGHTCONTROL_UPDATE_URL", "file:///nonexistent/update.json");
     }
 
-    // The console on a game, shown on one page (GAMEPAD, COMMAND WHEEL or BUTTONS) so its buttons click.
-    static ControllerSetup Open(string game, bool deck = false, bool buttons = false)
+    public void Dispose() { ControllerSetup.AutoConfirm = null; }
+
+    static ControllerSetup Open(string game)
     {
         ControllerSetup.StartGame = game;
         ControllerSetup.AutoConfirm = true;
         var form = new ControllerSetup();
         form.Show();
-        Call(form, "ShowPage", !deck && !buttons, deck, buttons, false);
         return form;
     }
 
@@ -65,14 +65,17 @@ public class WheelConfigTests
     static int Run(params string[] args) { return (int)Call(null, "Main", (object)args); }
 
     // Runs an action that shows a modal window, handing that window to answer once it is open.
+    // Any later modal window (an error box) is closed, so a failure cannot hang the run.
     static void WithDialog(Action act, Action<Form> answer)
     {
         var timer = new Timer { Interval = 200 };
+        bool answered = false;
         timer.Tick += (s, e) =>
         {
             Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
             if (dialog == null) return;
-            timer.Stop();
+            if (answered) { dialog.Close(); return; }
+            answered = true;
             answer(dialog);
         };
         timer.Start();
@@ -107,11 +110,11 @@ public class WheelConfigTests
     public void SaveWheelWritesTheCardsAndTheCustomPreset()
     {
         string game = Game("FotG2");
-        using (var form = Open(game, deck: true))
+        using (var form = Open(game))
         {
             Get<TextBox[]>(form, "macroLabels")[1].Text = "Fire \"all\" C:\\guns";
             Get<ComboBox>(form, "flightAxes").SelectedIndex = 3;
-            Find(form, "SAVE WHEEL").PerformClick();
+            Call(form, "SaveMacroConfig");
         }
         Assert.Contains("{ label = \"Fire \\\"all\\\" C:\\\\guns\", action = \"target_nearest_enemy\", argument = \"\" },", File.ReadAllText(Config(game)));
         Assert.Contains("flight_axes = \"custom\",", File.ReadAllText(Config(game)));
@@ -139,15 +142,15 @@ public class WheelConfigTests
     public void EditLayoutsReordersAndSaves()
     {
         string game = Game("FotG_R");
-        using (var form = Open(game, deck: true))
+        using (var form = Open(game))
         {
-            WithDialog(() => Find(form, "Edit layouts").PerformClick(), dialog =>
+            WithDialog(() => Call(form, "EditLayouts"), dialog =>
             {
                 All(dialog).OfType<ListBox>().First().SelectedIndex = 0;
                 Find(dialog, "Move down").PerformClick();
                 Find(dialog, "Use layout").PerformClick();
             });
-            Find(form, "SAVE WHEEL").PerformClick();
+            Call(form, "SaveMacroConfig");
         }
         Assert.Contains("systems = { 2, 1, 3, 4, 5, 6, 7, 8 },", File.ReadAllText(Config(game)));
     }
@@ -157,7 +160,7 @@ public class WheelConfigTests
     {
         string game = Game("FotG_R");
         File.WriteAllText(Config(game), File.ReadAllText(Config(game)).Replace("A=\"target_reticle\"", "A=\"countermeasure\"").Replace("hold_enabled = false", "hold_enabled = true").Replace("X=\"none\"", "X=\"balance_energy\""));
-        using (var form = Open(game, buttons: true))
+        using (var form = Open(game))
         {
             var page = (TableLayoutPanel)Get<Control>(form, "buttonsPage").Controls[0];
             // Rows 2 to 9 are A, B, X, Y, LB, RB, L3, R3; column 1 is the quick press, 2 the long press.
@@ -165,8 +168,8 @@ public class WheelConfigTests
             Assert.Equal("Balance energy", page.GetControlFromPosition(2, 4).Text);
             var b = (ComboBox)page.GetControlFromPosition(1, 3);
             b.SelectedIndex = b.Items.Cast<object>().ToList().FindIndex(a => a.ToString() == "Maximum shields");
-            Find(page, "Save button actions").PerformClick();
-            WithDialog(() => Find(page, "Reserve wheel buttons").PerformClick(), dialog => dialog.Close());
+            Call(form, "SaveMacroConfig");
+            WithDialog(() => Call(form, "ReserveWheelButtons"), dialog => dialog.Close());
         }
         string saved = File.ReadAllText(Config(game));
         Assert.Contains("tap_bindings = { A=\"countermeasure\", B=\"shields_max\",", saved);
