@@ -140,21 +140,20 @@ public class WheelBridgeJobTests : IDisposable
     [Fact]
     public void AttachReadsThePadWhileARunningEngineIsForeground()
     {
-        string game = Game("FotG_R");
+        // The bridge knows an attached game by its SDL3 engine's process name: the FotG 2 engine.
+        string game = Game("FotG2"), engine = Path.Combine(game, "kn_portable/Library/bin/FSO_2601SDL3-26.0.1-1");
         File.WriteAllText(Path.Combine(Players(game), "fotg-wheel-state.txt"), "MENU|GS_STATE_OPTIONS_MENU");
-        // The bridge knows the attached game by its process name, so the engine here is a program
-        // of that name.
-        string engine = Path.Combine(work, "fs2_open_26_0_1_sdl3_x64_SSE2.exe");
-        File.Copy("/bin/sleep", engine);
-        Process game2 = Process.Start(new ProcessStartInfo(engine, "60") { UseShellExecute = false });
+        var started = new ProcessStartInfo(Path.Combine(engine, "fs2_open_26_0_1_sdl3_x64_SSE2.exe")) { UseShellExecute = false };
+        started.EnvironmentVariables["STUB_FOREGROUND"] = Path.Combine(work, "foreground");
+        Process.Start(started);
+        WaitFor(Path.Combine(work, "foreground"), "\n");
         Process bridge = Start("pad 0 buttons=0x2000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0\n", "--game", game, "--attach");
         try
         {
-            File.WriteAllText(Path.Combine(work, "foreground"), game2.Id.ToString());
             WaitFor(Path.Combine(work, "sendinput.log"), "key vk=0x0 scan=0x1 flags=0x8");
-            Assert.False(Directory.EnumerateFiles(game, "engine-args.txt", SearchOption.AllDirectories).Any());
+            Assert.DoesNotContain("arg=", File.ReadAllText(Path.Combine(engine, "engine-args.txt")));
         }
-        finally { bridge.Kill(); game2.Kill(); }
+        finally { bridge.Kill(); File.WriteAllText(Path.Combine(engine, "quit"), ""); }
     }
 
     [Fact]
