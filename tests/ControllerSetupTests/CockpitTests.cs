@@ -6,30 +6,12 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
-
-// Windows Forms runs on one thread here: the test classes of this assembly take turns.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static Ui;
 
 // The ControllerSetup window on a fresh copy of the stand-in FotG_R game, under Xvfb with the
 // stand-in libraries (see the README's test command).
 public class CockpitTests
 {
-    static readonly string Repo = FindRepo();
-    static string FindRepo()
-    {
-        for (string d = AppDomain.CurrentDomain.BaseDirectory; d != null; d = Path.GetDirectoryName(d))
-            if (Directory.Exists(Path.Combine(d, "stubs", "games"))) return d;
-        throw new DirectoryNotFoundException("stubs/games");
-    }
-    static string Temp() { string d = Path.Combine(Path.GetTempPath(), "cockpit-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
-    static string Game()
-    {
-        string game = Path.Combine(Temp(), "game"), from = Path.Combine(Repo, "stubs", "games", "FotG_R");
-        foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(dir.Replace(from, game));
-        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(from, game))); File.Copy(file, file.Replace(from, game)); }
-        return game;
-    }
-    static string Prefs(string game) { return Path.Combine(game, "kn_portable", "HardLightProductions", "FreeSpaceOpen", "data"); }
     const string Pad = "pad 0 buttons=0x1000 lt=0 rt=0 lx=-3277 ly=0 rx=0 ry=0\n";
     const string Joy = "joy guid=030000005e0400008e02000000007801 serial=- player=0 axes=0,0,0,0,0,0 buttons=0,0,0,0 hats=0 name=Stand-in Pad\n";
 
@@ -37,46 +19,14 @@ public class CockpitTests
     {
         string file = Path.Combine(Temp(), "devices.txt"); File.WriteAllText(file, devices);
         Environment.SetEnvironmentVariable("STUB_DEVICES", file);
-        ControllerSetup.StartGame = game;
-        var form = new ControllerSetup { StartPosition = FormStartPosition.Manual, Location = new Point(-2000, -2000), ShowInTaskbar = false };
-        form.Show(); Pump(4);
+        var form = Ui.Open(game); Pump(4);
         return form;
     }
-    static void Pump(int n) { for (int i = 0; i < n; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); } }
-    // Runs act while a timer answers each dialog it opens with the button named answer, or a file
-    // dialog with the path answer, and closes any other; returns the titles of the dialogs seen.
-    static string[] Answer(Action act, string answer = null)
-    {
-        var seen = new System.Collections.Generic.List<string>();
-        var timer = new Timer { Interval = 200 };
-        timer.Tick += delegate
-        {
-            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
-            if (dialog == null) return;
-            seen.Add(dialog.Text);
-            Button b = answer == null ? null : Controls(dialog).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == answer);
-            // A file dialog gets the path in its file name box.
-            ComboBox name = answer == null ? null : Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && !c.Text.Contains("(*."));
-            if (name != null) { name.Text = answer; b = Controls(dialog).OfType<Button>().First(x => x.Text == "Save" || x.Text == "Open"); }
-            if (b != null) b.PerformClick(); else dialog.Close();
-        };
-        timer.Start();
-        try { act(); } finally { timer.Stop(); timer.Dispose(); }
-        return seen.ToArray();
-    }
-    static T F<T>(object o, string name) { return (T)typeof(ControllerSetup).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o); }
-    static object Call(object o, string name, params object[] args)
-    {
-        try { return typeof(ControllerSetup).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(o, args); }
-        catch (System.Reflection.TargetInvocationException e) { throw e.InnerException; }
-    }
-    static void Click(Control form, string text) { Controls(form).OfType<Button>().Single(b => b.Text == text).PerformClick(); }
-    static System.Collections.Generic.IEnumerable<Control> Controls(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (Control y in Controls(x)) yield return y; } }
 
     [Fact]
     public void OpensOnTheFlightPageWithThePilotsOfTheGame()
     {
-        string game = Game();
+        string game = Game("FotG_R");
         using (var form = Open(game, Pad))
         {
             Assert.True(F<Control>(form, "flightPage").Visible);
@@ -90,7 +40,7 @@ public class CockpitTests
     [Fact]
     public void LiveMonitorShowsThePadAndSamplesCentreDrift()
     {
-        using (var form = Open(Game(), Pad))
+        using (var form = Open(Game("FotG_R"), Pad))
         {
             Click(form, "Sample centre drift");
             Pump(4);
@@ -103,12 +53,12 @@ public class CockpitTests
     [Fact]
     public void ApplyWritesPilotAndSettingsWithABackupAndRestoreBringsItBack()
     {
-        string game = Game(), data = Prefs(game), pilot = Path.Combine(data, "players", "Rookie.json"), ini = Path.Combine(data, "FotG_R_settings.ini");
+        string game = Game("FotG_R"), data = Prefs(game), pilot = Path.Combine(data, "players", "Rookie.json"), ini = Path.Combine(data, "FotG_R_settings.ini");
         string before = File.ReadAllText(pilot);
         using (var form = Open(game, Pad + Joy))
         {
             F<NumericUpDown>(form, "sensitivity").Value = 4; F<NumericUpDown>(form, "deadzone").Value = 20; F<CheckBox>(form, "useMouse").Checked = true; F<ComboBox>(form, "slot").SelectedIndex = 0;
-            Assert.Equal(new[] { "Flight Control" }, Answer(() => Click(form, "APPLY WITH BACKUP")));
+            Assert.Equal(new[] { "Flight Control" }, Dialogs(() => Click(form, "APPLY WITH BACKUP")).Select(d => d.Text));
             Assert.Contains("\"joy_sensitivity\":4,\"joy_dead_zone_size\":20,\"use_mouse_to_fly\":1", File.ReadAllText(pilot));
             string settings = File.ReadAllText(ini);
             Assert.Contains("JoystickSensitivity=4", settings); Assert.Contains("JoystickDeadZone=20", settings); Assert.Contains("UseMouse=true", settings);
@@ -117,7 +67,7 @@ public class CockpitTests
             string backup = Directory.GetDirectories(Path.Combine(Path.GetDirectoryName(data), "ControllerSetupBackups")).Single();
             Assert.Equal(before, File.ReadAllText(Path.Combine(backup, "Rookie.json")));
 
-            Answer(() => Click(form, "RESTORE BACKUP"));
+            Dialogs(() => Click(form, "RESTORE BACKUP"));
             Assert.Equal(before, File.ReadAllText(pilot));
             Assert.Equal(9, F<NumericUpDown>(form, "sensitivity").Value);
         }
@@ -126,7 +76,7 @@ public class CockpitTests
     [Fact]
     public void ApplyRefusesWithoutAConnectedPad()
     {
-        string game = Game(), pilot = Path.Combine(Prefs(game), "players", "Rookie.json"), before = File.ReadAllText(pilot);
+        string game = Game("FotG_R"), pilot = Path.Combine(Players(game), "Rookie.json"), before = File.ReadAllText(pilot);
         using (var form = Open(game, Joy))
         {
             Assert.Equal("CONTROLLER OFFLINE", F<Label>(form, "status").Text);
@@ -139,7 +89,7 @@ public class CockpitTests
     [Fact]
     public void TabsAndModesSwitchPages()
     {
-        using (var form = Open(Game(), Pad))
+        using (var form = Open(Game("FotG_R"), Pad))
         {
             Click(form, "COMMAND WHEEL"); Assert.True(F<Control>(form, "macroPage").Visible && !F<Control>(form, "flightPage").Visible);
             Click(form, "BUTTONS"); Assert.True(F<Control>(form, "buttonsPage").Visible && !F<Control>(form, "profilePage").Visible);
@@ -155,12 +105,12 @@ public class CockpitTests
     public void ExportAndImportRoundTripTheProfile()
     {
         string file = Path.Combine(Temp(), "profile.json");
-        using (var form = Open(Game(), Pad))
+        using (var form = Open(Game("FotG_R"), Pad))
         {
             F<NumericUpDown>(form, "sensitivity").Value = 3; F<TextBox[]>(form, "macroLabels")[0].Text = "ROUND TRIP"; Click(form, "ADVANCED");
-            Answer(() => Click(form, "Export profile"), file);
+            Dialogs(() => Click(form, "Export profile"), FileName(file));
             F<NumericUpDown>(form, "sensitivity").Value = 7; F<TextBox[]>(form, "macroLabels")[0].Text = "OTHER"; Click(form, "SIMPLE");
-            Answer(() => Click(form, "Import profile"), file);
+            Dialogs(() => Click(form, "Import profile"), FileName(file));
             Assert.Equal(3, F<NumericUpDown>(form, "sensitivity").Value); Assert.Equal("ROUND TRIP", F<TextBox[]>(form, "macroLabels")[0].Text); Assert.True(F<CheckBox>(form, "advancedMode").Checked);
         }
     }
@@ -170,9 +120,9 @@ public class CockpitTests
     {
         string log = Path.Combine(Temp(), "shell.log");
         Environment.SetEnvironmentVariable("STUB_SHELL_LOG", log);
-        using (var form = Open(Game(), Pad))
+        using (var form = Open(Game("FotG_R"), Pad))
         {
-            foreach (string name in new[] { "Help", "About" }) Controls(form).OfType<Button>().Single(b => b.AccessibleName == name).PerformClick();
+            foreach (string name in new[] { "Help", "About" }) All(form).OfType<Button>().Single(b => b.AccessibleName == name).PerformClick();
             for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Pump(1);
             string[] lines = File.ReadAllLines(log);
             // The two stand-in processes may log in either order.
@@ -205,7 +155,7 @@ public class CockpitTests
             try
             {
                 ControllerSetup form = null;
-                return Answer(() => { form = Open(Game(), Pad); for (int i = 0; i < 100 && !form.IsDisposed && !File.Exists(log) && form.Enabled; i++) Pump(1); for (int i = 0; i < 100 && !form.IsDisposed && !form.Enabled; i++) Pump(1); }, "Yes");
+                return Dialogs(() => { form = Open(Game("FotG_R"), Pad); for (int i = 0; i < 100 && !form.IsDisposed && !File.Exists(log) && form.Enabled; i++) Pump(1); for (int i = 0; i < 100 && !form.IsDisposed && !form.Enabled; i++) Pump(1); }, d => Click(d, "Yes")).Select(d => d.Text).ToArray();
             }
             finally { Environment.SetEnvironmentVariable("FLIGHTCONTROL_UPDATE_URL", null); }
         }

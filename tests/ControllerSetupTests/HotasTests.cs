@@ -1,30 +1,20 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Ui;
 
 // The HOTAS page and its command-line modes on a fresh copy of the stand-in FotG 2 game, with
 // the stand-in stick and throttle of the device file (see the README's test command).
 public class HotasTests : IDisposable
 {
-    static readonly string Repo = FindRepo();
-    static string FindRepo()
-    {
-        for (string d = AppDomain.CurrentDomain.BaseDirectory; d != null; d = Path.GetDirectoryName(d))
-            if (Directory.Exists(Path.Combine(d, "stubs", "games"))) return d;
-        throw new DirectoryNotFoundException("stubs/games");
-    }
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-    readonly string temp = Path.Combine(Path.GetTempPath(), "hotas-" + Guid.NewGuid().ToString("N"));
+    readonly string temp = Temp();
 
     public HotasTests()
     {
-        Directory.CreateDirectory(temp);
         Environment.SetEnvironmentVariable("STUB_DEVICES", Path.Combine(temp, "devices.txt"));
         Joys();
         ControllerSetup.AutoConfirm = true;
@@ -41,60 +31,27 @@ public class HotasTests : IDisposable
     }
     string Game()
     {
-        string game = Path.Combine(temp, "game" + Directory.GetDirectories(temp).Length);
-        Process.Start("cp", "-r \"" + Path.Combine(Repo, "stubs", "games", "FotG2") + "\" \"" + game + "\"").WaitForExit();
+        string game = Ui.Game("FotG2");
         // The pilot flies the gamepad preset, as Setup leaves it.
         string pilot = Path.Combine(Players(game), "Wingman.json");
         File.WriteAllText(pilot, File.ReadAllText(pilot).Replace("\"preset\": \"default\"", "\"preset\": \"FotG Classic Native\""));
         return game;
     }
-    static string Players(string game) { return Path.Combine(game, "kn_portable", "HardLightProductions", "FreeSpaceOpen", "data", "players"); }
     static string Table(string game) { return Path.Combine(game, "kn_portable", "Library", "FotG_2", "MyMod-1.0.0", "core", "data", "tables", "Controlconfigdefaults.tbl"); }
 
     // The window on the game, advanced mode, HOTAS page: entering it scans the controllers.
     static ControllerSetup Page(string game)
     {
-        ControllerSetup.StartGame = game;
-        var form = new ControllerSetup { StartPosition = FormStartPosition.Manual, Location = new Point(-2000, -2000), ShowInTaskbar = false };
-        form.Show();
+        var form = Open(game);
         Click(form, "ADVANCED"); Click(form, "HOTAS");
         F<Timer>(form, "hotasTimer").Stop();
         return form;
     }
-    static T F<T>(object o, string name) { return (T)o.GetType().GetField(name, Any).GetValue(o); }
-    static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
-    static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (Control y in All(x)) yield return y; } }
-    static void Click(Control form, string text) { All(form).OfType<Button>().First(b => b.Text == text).PerformClick(); }
     static void Tick(ControllerSetup form, int n) { for (int i = 0; i < n; i++) Call(form, "HotasTick"); }
     static HardwareProfile Profile(ControllerSetup form) { return F<HardwareProfile>(form, "hotasProfile"); }
     static void Select(ControllerSetup form, string row) { F<ListView>(form, "hotasList").Items.Cast<ListViewItem>().First(i => i.Text == row).Selected = true; }
     // Assign on a row, with the controls at rest until the capture has settled.
     static void Listen(ControllerSetup form, string row) { Select(form, row); Click(form, "Assign: press a control"); Joys(); Tick(form, 12); }
-
-    // Runs act while a timer hands each modal window to answer, or closes it; returns the texts
-    // of the windows seen (a message box by its message).
-    static List<string> Dialogs(Action act, Action<Form> answer = null)
-    {
-        var seen = new List<string>();
-        var timer = new Timer { Interval = 100 };
-        timer.Tick += delegate
-        {
-            Form d = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
-            if (d == null) return;
-            FieldInfo message = d.GetType().GetField("msgbox_text", Any);
-            seen.Add(message == null ? d.Text : (string)message.GetValue(d));
-            timer.Stop();
-            try { if (answer != null && message == null) answer(d); else d.Close(); }
-            finally { timer.Start(); }
-        };
-        timer.Start();
-        try { act(); } finally { timer.Dispose(); }
-        return seen;
-    }
-    static Action<Form> FileName(string path)
-    {
-        return d => { All(d).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; ((Button)d.AcceptButton).PerformClick(); };
-    }
 
     [Fact]
     public void PageScansAndListsBothJoysticksAndTheirControls()
@@ -238,7 +195,7 @@ public class HotasTests : IDisposable
             Bind(form);
             Select(form, "Fire secondary"); Call(form, "HotasCanvasClicked", "Button", 0, 0);
             var refused = Dialogs(() => Click(form, "APPLY TO PILOT"));
-            Assert.StartsWith("Give each physical input one action before applying:\r\nFire primary and Fire secondary share Stand-in Flig… / Button 1", Assert.Single(refused));
+            Assert.StartsWith("Give each physical input one action before applying:\r\nFire primary and Fire secondary share Stand-in Flig… / Button 1", F<string>(Assert.Single(refused), "msgbox_text"));
             Assert.Equal(before, File.ReadAllText(Table(game)));
             Click(form, "Clear");
             Assert.Empty(Dialogs(() => Click(form, "APPLY TO PILOT")));

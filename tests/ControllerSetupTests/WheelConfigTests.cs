@@ -6,19 +6,16 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Ui;
 
 // The wheel config on fresh copies of the stand-in games, with the wheel mod laid in from the
 // package in dist/ as Setup leaves it. Run with an X display, MONO_IOMAP=all and the stand-in
 // libraries (see README).
 public class WheelConfigTests : IDisposable
 {
-    static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-    const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-
     static string Game(string name)
     {
-        string game = Path.Combine(Path.GetTempPath(), "wheel-" + Guid.NewGuid().ToString("N"));
-        Process.Start("cp", "-r \"" + Path.Combine(Repo, "stubs", "games", name) + "\" \"" + game + "\"").WaitForExit();
+        string game = Ui.Game(name);
         string wheel = Wheel(game, "");
         Process.Start("cp", "-r \"" + Path.Combine(Repo, "dist", "FotG_Gamepad_Wheel", "data") + "/.\" \"" + wheel + "\"").WaitForExit();
         if (name == "FotG_R") File.WriteAllText(Path.Combine(wheel, "tables", "Controlconfigdefaults.tbl"), Presets.Build(game, "1.1.3", Presets.Sdl3Axes));
@@ -35,7 +32,6 @@ public class WheelConfigTests : IDisposable
     }
 
     static string Config(string game) { return Wheel(game, "tables/lua/zz_fotg_wheel_config-sct.lua"); }
-    static string Pilots(string game) { return Path.Combine(game, "kn_portable", "HardLightProductions", "FreeSpaceOpen", "data", "players"); }
 
     static WheelConfigTests()
     {
@@ -45,45 +41,9 @@ public class WheelConfigTests : IDisposable
 
     public void Dispose() { ControllerSetup.AutoConfirm = null; }
 
-    static ControllerSetup Open(string game)
-    {
-        ControllerSetup.StartGame = game;
-        ControllerSetup.AutoConfirm = true;
-        var form = new ControllerSetup();
-        form.Show();
-        return form;
-    }
-
-    static T Get<T>(object form, string name) { return (T)typeof(ControllerSetup).GetField(name, Members).GetValue(form); }
-
-    static object Call(object form, string name, params object[] args)
-    {
-        try { return typeof(ControllerSetup).GetMethod(name, Members).Invoke(form, args); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
-    }
+    static ControllerSetup Open(string game) { ControllerSetup.AutoConfirm = true; return Ui.Open(game); }
 
     static int Run(params string[] args) { return (int)Call(null, "Main", (object)args); }
-
-    // Runs an action that shows a modal window, handing that window to answer once it is open.
-    // Any later modal window (an error box) is closed, so a failure cannot hang the run.
-    static void WithDialog(Action act, Action<Form> answer)
-    {
-        var timer = new Timer { Interval = 200 };
-        bool answered = false;
-        timer.Tick += (s, e) =>
-        {
-            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
-            if (dialog == null) return;
-            if (answered) { dialog.Close(); return; }
-            answered = true;
-            answer(dialog);
-        };
-        timer.Start();
-        try { act(); } finally { timer.Stop(); }
-    }
-
-    static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
-    static Button Find(Control c, string text) { return All(c).OfType<Button>().First(b => b.Text == text); }
 
     [Fact]
     public void MacroDeckLoadsTheInstalledConfig()
@@ -95,14 +55,14 @@ public class WheelConfigTests : IDisposable
         File.WriteAllText(Config(game), config);
         using (var form = Open(game))
         {
-            Assert.Equal("Say \"go\" \\ now", Get<TextBox[]>(form, "macroLabels")[0].Text);
-            Assert.Equal(1, Get<ComboBox>(form, "wheelFontSize").SelectedIndex);
-            Assert.False(Get<CheckBox>(form, "wheelFontBold").Checked);
-            Assert.Equal(3, Get<ComboBox>(form, "flightAxes").SelectedIndex);
-            Assert.Equal(new[] { "left_y", "right_y", "left_x", "none" }, Get<string[]>(form, "customAxes"));
-            Assert.Equal(16, Get<TrackBar>(form, "lookHoldSlider").Value);
-            Assert.True(Get<CheckBox>(form, "disableLook").Checked);
-            Assert.Equal(new[] { 2, 1, 3, 4, 5, 6, 7, 8 }, Get<int[][]>(form, "layoutOrders")[0]);
+            Assert.Equal("Say \"go\" \\ now", F<TextBox[]>(form, "macroLabels")[0].Text);
+            Assert.Equal(1, F<ComboBox>(form, "wheelFontSize").SelectedIndex);
+            Assert.False(F<CheckBox>(form, "wheelFontBold").Checked);
+            Assert.Equal(3, F<ComboBox>(form, "flightAxes").SelectedIndex);
+            Assert.Equal(new[] { "left_y", "right_y", "left_x", "none" }, F<string[]>(form, "customAxes"));
+            Assert.Equal(16, F<TrackBar>(form, "lookHoldSlider").Value);
+            Assert.True(F<CheckBox>(form, "disableLook").Checked);
+            Assert.Equal(new[] { 2, 1, 3, 4, 5, 6, 7, 8 }, F<int[][]>(form, "layoutOrders")[0]);
         }
     }
 
@@ -112,14 +72,14 @@ public class WheelConfigTests : IDisposable
         string game = Game("FotG2");
         using (var form = Open(game))
         {
-            Get<TextBox[]>(form, "macroLabels")[1].Text = "Fire \"all\" C:\\guns";
-            Get<ComboBox>(form, "flightAxes").SelectedIndex = 3;
+            F<TextBox[]>(form, "macroLabels")[1].Text = "Fire \"all\" C:\\guns";
+            F<ComboBox>(form, "flightAxes").SelectedIndex = 3;
             Call(form, "SaveMacroConfig");
         }
         Assert.Contains("{ label = \"Fire \\\"all\\\" C:\\\\guns\", action = \"target_nearest_enemy\", argument = \"\" },", File.ReadAllText(Config(game)));
         Assert.Contains("flight_axes = \"custom\",", File.ReadAllText(Config(game)));
         Assert.Contains("$Name: FotG Custom", File.ReadAllText(Wheel(game, "tables/Controlconfigdefaults.tbl")));
-        using (var form = Open(game)) Assert.Equal("Fire \"all\" C:\\guns", Get<TextBox[]>(form, "macroLabels")[1].Text);
+        using (var form = Open(game)) Assert.Equal("Fire \"all\" C:\\guns", F<TextBox[]>(form, "macroLabels")[1].Text);
     }
 
     [Fact]
@@ -131,7 +91,7 @@ public class WheelConfigTests : IDisposable
         {
             foreach (string label in new[] { "", new string('x', 33) })
             {
-                Get<TextBox[]>(form, "macroLabels")[2].Text = label;
+                F<TextBox[]>(form, "macroLabels")[2].Text = label;
                 Assert.Equal("Slot 3 needs a HUD label of 1 to 32 characters.", Assert.Throws<Exception>(() => Call(form, "SaveMacroConfig")).Message);
             }
         }
@@ -144,11 +104,11 @@ public class WheelConfigTests : IDisposable
         string game = Game("FotG_R");
         using (var form = Open(game))
         {
-            WithDialog(() => Call(form, "EditLayouts"), dialog =>
+            Dialogs(() => Call(form, "EditLayouts"), dialog =>
             {
                 All(dialog).OfType<ListBox>().First().SelectedIndex = 0;
-                Find(dialog, "Move down").PerformClick();
-                Find(dialog, "Use layout").PerformClick();
+                Click(dialog, "Move down");
+                Click(dialog, "Use layout");
             });
             Call(form, "SaveMacroConfig");
         }
@@ -162,19 +122,19 @@ public class WheelConfigTests : IDisposable
         File.WriteAllText(Config(game), File.ReadAllText(Config(game)).Replace("A=\"target_reticle\"", "A=\"countermeasure\"").Replace("hold_enabled = false", "hold_enabled = true").Replace("X=\"none\"", "X=\"balance_energy\""));
         using (var form = Open(game))
         {
-            var page = (TableLayoutPanel)Get<Control>(form, "buttonsPage").Controls[0];
+            var page = (TableLayoutPanel)F<Control>(form, "buttonsPage").Controls[0];
             // Rows 2 to 9 are A, B, X, Y, LB, RB, L3, R3; column 1 is the quick press, 2 the long press.
             Assert.Equal("Launch countermeasure", page.GetControlFromPosition(1, 2).Text);
             Assert.Equal("Balance energy", page.GetControlFromPosition(2, 4).Text);
             var b = (ComboBox)page.GetControlFromPosition(1, 3);
             b.SelectedIndex = b.Items.Cast<object>().ToList().FindIndex(a => a.ToString() == "Maximum shields");
             Call(form, "SaveMacroConfig");
-            WithDialog(() => Call(form, "ReserveWheelButtons"), dialog => dialog.Close());
+            Dialogs(() => Call(form, "ReserveWheelButtons"));
         }
         string saved = File.ReadAllText(Config(game));
         Assert.Contains("tap_bindings = { A=\"countermeasure\", B=\"shields_max\",", saved);
         Assert.Contains("X=\"balance_energy\"", saved);
-        Assert.Contains("\"preset\":\"FotG Classic Native\"", File.ReadAllText(Path.Combine(Pilots(game), "Rookie.json")));
+        Assert.Contains("\"preset\":\"FotG Classic Native\"", File.ReadAllText(Path.Combine(Players(game), "Rookie.json")));
     }
 
     [Fact]
@@ -183,7 +143,7 @@ public class WheelConfigTests : IDisposable
         string game = Game("FotG2");
         File.WriteAllText(Config(game), File.ReadAllText(Config(game)).Replace("\"classic\"", "\"classic_inverted\""));
         Assert.Equal(0, Run("--reserve-wheel", "--game", game));
-        Assert.Contains("\"preset\":\"FotG Classic Inverted\"", File.ReadAllText(Path.Combine(Pilots(game), "Wingman.json")));
+        Assert.Contains("\"preset\":\"FotG Classic Inverted\"", File.ReadAllText(Path.Combine(Players(game), "Wingman.json")));
         string backups = Path.Combine(game, "kn_portable", "HardLightProductions", "FreeSpaceOpen", "ControllerSetupBackups");
         Assert.Contains("\"preset\": \"default\"", File.ReadAllText(Directory.GetFiles(backups, "Wingman.json", SearchOption.AllDirectories).Single()));
     }
@@ -192,7 +152,7 @@ public class WheelConfigTests : IDisposable
     public void ReserveWheelFailsWhenTheGameHasNoPilots()
     {
         string game = Game("FotG_R");
-        Directory.Delete(Pilots(game), true);
+        Directory.Delete(Players(game), true);
         Assert.NotEqual(0, Run("--reserve-wheel", "--game", game));
     }
 
@@ -223,17 +183,17 @@ public class WheelConfigTests : IDisposable
         string game = Game("FotG_R");
         using (var form = Open(game))
         {
-            Get<TrackBar>(form, "lookHoldSlider").Value = 20;
-            Get<CheckBox>(form, "disableLook").Checked = true;
-            Get<CheckBox>(form, "cameraHold").Checked = false;
+            F<TrackBar>(form, "lookHoldSlider").Value = 20;
+            F<CheckBox>(form, "disableLook").Checked = true;
+            F<CheckBox>(form, "cameraHold").Checked = false;
             Call(form, "SaveMacroConfig");
         }
         Type bridge = Assembly.LoadFrom(Path.Combine(Repo, "dist", "FotG_Gamepad_Wheel", "WheelBridge.exe")).GetType("Bridge");
         using (var run = (ApplicationContext)Activator.CreateInstance(bridge, game, false, false, null))
         {
-            Assert.Equal(500, bridge.GetField("lookHoldMs", Members).GetValue(run));
-            Assert.Equal(false, bridge.GetField("lookEnabled", Members).GetValue(run));
-            Assert.Equal(false, bridge.GetField("cameraHoldEnabled", Members).GetValue(run));
+            Assert.Equal(500, bridge.GetField("lookHoldMs", Any).GetValue(run));
+            Assert.Equal(false, bridge.GetField("lookEnabled", Any).GetValue(run));
+            Assert.Equal(false, bridge.GetField("cameraHoldEnabled", Any).GetValue(run));
         }
     }
 
