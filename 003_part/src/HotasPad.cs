@@ -161,7 +161,7 @@ internal static class HotasPad
     }
 
     // A reader whose one device, 0, holds whatever the self-test sets.
-    sealed class TestReader : IHotasReader
+    internal sealed class TestReader : IHotasReader
     {
         public int[] Axes = new int[4];
         public bool[] Buttons = new bool[4];

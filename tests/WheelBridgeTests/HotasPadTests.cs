@@ -3,19 +3,6 @@ using Xunit;
 
 public class HotasPadTests
 {
-    // Device 0 is connected and answers what the test sets; device 1 is unplugged.
-    sealed class Reader : IHotasReader
-    {
-        public int[] Axes = new int[4];
-        public bool[] Buttons = new bool[4];
-        public int HatBits, Pressed;
-        public bool Connected(int device) { return device == 0; }
-        public int Axis(int device, int index) { return Axes[index]; }
-        public bool Button(int device, int index) { return Buttons[index]; }
-        public int Hat(int device, int index) { return HatBits; }
-        public int Presses(int device, int index) { int n = Pressed; Pressed = 0; return n; }
-    }
-
     static HotasMapFile Map(Dictionary<string, HotasMapBinding> controls, Dictionary<string, HotasFlightAxis> flight = null)
     {
         var map = new HotasMapFile { Version = 1, Controls = controls, Flight = flight,
@@ -27,7 +14,7 @@ public class HotasPadTests
     [Fact]
     public void DigitalControlsNeedTheWholeHatMaskOrTheNamedAxisSide()
     {
-        var r = new Reader();
+        var r = new HotasPad.TestReader();
         var map = Map(new Dictionary<string, HotasMapBinding> {
             { "Dpad up", new HotasMapBinding { Kind = "Hat", Direction = 3 } },
             { "X", new HotasMapBinding { Kind = "Axis", Index = 0, Direction = -1 } },
@@ -55,7 +42,7 @@ public class HotasPadTests
     [Fact]
     public void StepOnAHatPulsesOncePerPressWhileTheWheelIsOpen()
     {
-        var r = new Reader();
+        var r = new HotasPad.TestReader();
         var map = Map(new Dictionary<string, HotasMapBinding> {
             { "Wheel step counter-clockwise", new HotasMapBinding { Kind = "Hat", Direction = 8 } } });
         var memory = new HotasPadMemory();
@@ -76,7 +63,7 @@ public class HotasPadTests
     [Fact]
     public void FlightSkipsUnpluggedAxesAndRelativeThrottleKeepsItsSign()
     {
-        var r = new Reader();
+        var r = new HotasPad.TestReader();
         var map = Map(new Dictionary<string, HotasMapBinding>(), new Dictionary<string, HotasFlightAxis> {
             { "Relative throttle", new HotasFlightAxis { Index = 1, Shape = new HotasAxisSettings { Deadzone = 0 } } },
             { "Roll", new HotasFlightAxis { DeviceIndex = 1, Shape = new HotasAxisSettings() } } });
