@@ -45,8 +45,9 @@ static class Ui
     }
     public static void Pump(int n) { for (int i = 0; i < n; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); } }
 
-    // A field or method of o, or a static one of ControllerSetup when o is null.
+    // A field of o.
     public static T F<T>(object o, string name) { return (T)o.GetType().GetField(name, Any).GetValue(o); }
+    // A method of o, or a static one of ControllerSetup when o is null.
     public static object Call(object o, string name, params object[] args)
     {
         try { return (o == null ? typeof(ControllerSetup) : o.GetType()).GetMethod(name, Any).Invoke(o, args); }
