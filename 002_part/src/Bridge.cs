@@ -182,7 +182,7 @@ internal sealed class Bridge : ApplicationContext {
 		game = Process.Start(start);
 	}
 	private void LaunchMyMod() {
-		string library = GameLayout.Library(root);
+		string library = Path.GetFullPath(GameLayout.Library(root));
 		if (!File.Exists(Path.Combine(library, "FotG_2\\MyMod-1.0.0\\core", "data\\tables\\lua\\zzz_fotg_wheel-sct.lua")))
 			throw new FileNotFoundException("The command wheel overlay is missing from MyMod.");
 		EngineInfo engine = GameInstall.FindEngine(root, null);

@@ -127,12 +127,14 @@ public class WheelBridgeJobTests : IDisposable
         string game = Game("FotG2"), engine = Path.Combine(game, "kn_portable/Library/bin/FSO_2601SDL3-26.0.1-1");
         File.WriteAllText(Path.Combine(Players(game), "fotg-hotas-virtual.map"), Map);
         File.WriteAllText(Path.Combine(Players(game), "fotg-wheel-state.txt"), "FLIGHT|GS_STATE_GAME_PLAY");
-        Process bridge = Start(Joysticks, "--game", game, "--vr");
+        string pack = Directory.CreateDirectory(Path.Combine(game, "kn_portable/Library/FotG_2/Pack-1.0.0/data")).Parent.FullName;
+        File.WriteAllText(Path.Combine(pack, "mod.json"), "{}");
+        Process bridge = Start(Joysticks, "--game", game, "--vr", "--extra-mod", "kn_portable/Library/FotG_2/Pack-1.0.0");
         // HOTAS alone counts as slot 0; the right trigger fires the primary (left mouse down).
         Assert.Matches(@"^\d+\|4096\|0\|0\|0\|0\|0\|\d+\|0\|0\|15522\|0\|0\|32767\|9$",
             WaitFor(Path.Combine(Players(game), "fotg-wheel-input.txt"), "|4096|").Trim());
         WaitFor(Path.Combine(work, "sendinput.log"), "mouse dx=0 dy=0 flags=0x2");
-        Assert.Contains("arg=FotG_2\\MyMod-1.0.0\\core,FotG_2\\FotG_2-2.0.2\\FG_Core\n", WaitFor(Path.Combine(engine, "engine-args.txt"), "arg=-vr\narg=-stretch_menu"));
+        Assert.Contains("arg=FotG_2\\MyMod-1.0.0\\core,FotG_2/Pack-1.0.0,FotG_2\\FotG_2-2.0.2\\FG_Core\n", WaitFor(Path.Combine(engine, "engine-args.txt"), "arg=-vr\narg=-stretch_menu"));
         File.WriteAllText(Path.Combine(engine, "quit"), "");
         Assert.True(bridge.WaitForExit(20000));
     }
