@@ -140,7 +140,7 @@ internal partial class ControllerSetup : Form {
     /// When AutoConfirm is set, the running-game check is skipped entirely. Otherwise any process
     /// whose name starts with fs2_open, in any case, blocks the change.
     /// </summary>
-    private void EnsureClosed() { if (AutoConfirm.HasValue) return; if (Process.GetProcesses().Any(p => { try { return p.ProcessName.StartsWith("fs2_open", StringComparison.OrdinalIgnoreCase); } catch { return false; } })) throw new Exception("Close FreeSpace Open before changing or restoring settings."); }
+    private void EnsureClosed() { if (AutoConfirm.HasValue) return; if (Installer.Running("fs2_open")) throw new Exception("Close FreeSpace Open before changing or restoring settings."); }
     /// <summary>
     /// Rewrites one key in one INI section and returns the whole text with CRLF line endings,
     /// whatever endings came in. Section names and keys match case-insensitively and ignore

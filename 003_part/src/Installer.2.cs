@@ -421,7 +421,7 @@ internal static class Installer
     /// Prefix match, so suffixed executable names also count. Processes that can't be inspected
     /// count as not matching.
     /// </summary>
-    private static bool Running(string prefix)
+    internal static bool Running(string prefix)
     {
         return Process.GetProcesses().Any(p =>
         {
