@@ -79,15 +79,16 @@ static class Program {
             using (HotasJoysticks reader = new HotasJoysticks(System.IO.Path.GetDirectoryName(engine.Exe))) {
                 reader.Attach(map);
                 if (!reader.Connected(0)) { log.AppendLine("SKIP: device 0 is not connected"); return 3; }
-                // Reading button 7 once before injecting discards presses already counted, so the
-                // expected count is exactly 3.
+                // Reading buttons 7 and 2 once before injecting discards presses already counted,
+                // so the expected counts are exactly 3 and 1.
                 reader.Poll();
                 reader.Presses(0, 7);
+                reader.Presses(0, 2);
 
                 for (int i = 0; i < 3; i++) {
                     if (!reader.PushTestPress(0, 7)) { log.AppendLine("FAIL: SDL refused the test event"); return 4; }
                 }
-                reader.PushTestPress(0, 2);
+                if (!reader.PushTestPress(0, 2)) { log.AppendLine("FAIL: SDL refused the test event"); return 4; }
                 reader.Poll();
                 int good = reader.Presses(0, 7);
                 int other = reader.Presses(0, 2);

@@ -297,6 +297,7 @@ internal partial class ControllerSetup : Form {
                 macroTypeRow.Controls.Add(wheelFontSize, 1, 0);
                 macroTypeRow.Controls.Add(wheelFontBold, 2, 0);
                 macroTypeRow.Controls.Add(macroTypeHint, 3, 0);
+                macroTypeRow.SetColumnSpan(macroTypeHint, 1);
                 macroFlightRow.ColumnCount = 4;
                 macroFlightRow.RowCount = 1;
                 foreach(float width in new float[] { 20, 24, 14, 42 }) {
@@ -306,6 +307,7 @@ internal partial class ControllerSetup : Form {
                 macroFlightRow.Controls.Add(flightAxes, 1, 0);
                 macroFlightRow.Controls.Add(editAxes, 2, 0);
                 macroFlightRow.Controls.Add(macroFlightHint, 3, 0);
+                macroFlightRow.SetColumnSpan(macroFlightHint, 1);
                 macroLookRow.ColumnCount = 4;
                 macroLookRow.RowCount = 1;
                 foreach(float width in new float[] { 20, 40, 12, 28 }) {
@@ -315,6 +317,7 @@ internal partial class ControllerSetup : Form {
                 macroLookRow.Controls.Add(lookHoldSlider, 1, 0);
                 macroLookRow.Controls.Add(lookHoldValue, 2, 0);
                 macroLookRow.Controls.Add(disableLook, 3, 0);
+                macroLookRow.SetColumnSpan(disableLook, 1);
             }
             int[] normal = new int[] { 46, 46, 46 };
             int[] compactHeights = new int[] { 90, 90, 100 };

@@ -136,7 +136,9 @@ internal partial class ControllerSetup : Form
             {
                 if (host.hotasProfile.FlightAxes.ContainsKey(axis)) axes.Items.Add(axis);
             }
-            axes.SelectedIndexChanged += delegate { LoadAxis(); };
+            // Another axis cancels a running calibration and drops the last result, so neither
+            // carries over to it.
+            axes.SelectedIndexChanged += delegate { if (calibrating != null) BeginCalibration(); lastResult = null; LoadAxis(); };
             deadzone.ValueChanged += delegate { Changed(); };
             saturation.ValueChanged += delegate { Changed(); };
             curve.ValueChanged += delegate { Changed(); };

@@ -37,8 +37,9 @@ internal partial class ControllerSetup : Form
         string activeName = Path.GetFileName(this.SettingsPath());
         // Folder names are compared as strings, highest first. The timestamp format used below
         // sorts the same lexically and chronologically. A candidate needs the pilot file plus
-        // either the active or the legacy settings file.
-        string v = Directory.GetDirectories(b).OrderByDescending(x=>x)
+        // either the active or the legacy settings file; the snapshots taken before a restore are
+        // skipped, so a second restore applies the backup again instead of undoing the first.
+        string v = Directory.GetDirectories(b).Where(x=>!x.EndsWith("-before-restore")).OrderByDescending(x=>x)
             .FirstOrDefault(x=>File.Exists(Path.Combine(x,Path.GetFileName(p))) && (File.Exists(Path.Combine(x,activeName)) || File.Exists(Path.Combine(x,"FotG_R_settings.ini"))));
         if (v == null) throw new Exception("No backup for this pilot.");
         // A legacy backup restores over the legacy settings file name; otherwise the

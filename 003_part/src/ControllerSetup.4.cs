@@ -237,7 +237,13 @@ internal partial class ControllerSetup : Form
             HardwareInspector.Validate(saved);
             hotasProfile = saved;
         }
-        catch (Exception) { hotasProfile = null; }
+        catch (Exception error)
+        {
+            hotasProfile = null;
+            // The unreadable file is backed up before a new profile is saved over it.
+            BackUpHotasWorkingProfile();
+            hotasNotice = "Your saved HOTAS profile could not be read, so it was kept as a backup: " + error.Message;
+        }
     }
     void SaveHotasWorkingProfile()
     {
@@ -308,6 +314,7 @@ internal partial class ControllerSetup : Form
     }
     void BackUpHotasWorkingProfile()
     {
+        bool copied = false;
         try
         {
             string path = HotasProfilePath();
@@ -315,12 +322,14 @@ internal partial class ControllerSetup : Form
             // The timestamp has one-second resolution and overwrite is on, so two backups within
             // the same second replace each other.
             File.Copy(path, path + ".bak-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true);
+            copied = true;
             // The yyyyMMdd-HHmmss names sort lexically in time order, so this keeps the five
             // newest backups.
             foreach (string old in Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileName(path) + ".bak-*").OrderByDescending(f => f).Skip(5))
                 File.Delete(old);
         }
-        catch (Exception) { }
+        // Only a failed copy stops the caller, so the working profile is never replaced unbacked.
+        catch (Exception error) { if (!copied) throw new IOException("The working profile could not be backed up, so it was kept as it is: " + error.Message); }
     }
     void SaveHotasProfileAs()
     {

@@ -141,7 +141,8 @@ internal partial class ControllerSetup : Form {
     void BuildHotasDeviceBar()
     {
         hotasDeviceBar.SuspendLayout();
-        hotasDeviceBar.Controls.Clear();
+        // The old chips and their fonts are released, not only removed.
+        foreach (Control old in hotasDeviceBar.Controls.Cast<Control>().ToList()) using (old.Font) old.Dispose();
         int count = hotasProfile == null ? 0 : hotasProfile.Devices.Count;
         // Wrap into rows rather than shrinking or scrolling.
         int areaWidth = hotasDeviceBar.ClientSize.Width > 50 ? hotasDeviceBar.ClientSize.Width : 560;
@@ -165,6 +166,8 @@ internal partial class ControllerSetup : Form {
             chip.MouseUp += (sender, e) => {
                 if (e.Button != MouseButtons.Right || hotasSession == null) return;
                 ContextMenuStrip menu = new ContextMenuStrip();
+                // Released once closed, after the chosen item has run.
+                menu.Closed += delegate { BeginInvoke((Action)menu.Dispose); };
                 foreach (HardwareSession.Device other in hotasSession.Devices) {
                     HardwareSession.Device chosen = other;
                     menu.Items.Add("Use " + chosen.Inventory.Name + " here", null, (s, a) => {

@@ -277,9 +277,15 @@ internal partial class ControllerSetup : Form {
                 }
             }
             for (int i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(60); }
-            // Only the client area is captured.
+            // Only the client area is captured: the form draws with its frame, which is cut off.
+            using (var whole = new Bitmap(form.Width, form.Height))
             using (var bmp = new Bitmap(form.ClientSize.Width, form.ClientSize.Height))
-            { form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height)); bmp.Save(args[at + 1], System.Drawing.Imaging.ImageFormat.Png); }
+            {
+                form.DrawToBitmap(whole, new Rectangle(0, 0, whole.Width, whole.Height));
+                Point client = form.PointToScreen(Point.Empty);
+                using (Graphics g = Graphics.FromImage(bmp)) g.DrawImageUnscaled(whole, form.Left - client.X, form.Top - client.Y);
+                bmp.Save(args[at + 1], System.Drawing.Imaging.ImageFormat.Png);
+            }
             form.Close();
         }
         return 0;

@@ -273,6 +273,7 @@ partial class ControllerSetup : Form
                 nativeFooter.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 200));
                 nativeFooter.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 200));
                 nativeFooter.Controls.Add(nativeFooterLabel, 0, 0);
+                nativeFooter.SetColumnSpan(nativeFooterLabel, 1);
                 nativeFooter.Controls.Add(nativeRestore, 1, 0);
                 nativeFooter.Controls.Add(nativeApply, 2, 0);
             }

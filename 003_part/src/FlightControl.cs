@@ -174,7 +174,8 @@ internal static class Updater
         return info;
     }
 
-    // HTTPS only, under one of the trusted download prefixes, and a .zip.
+    // HTTPS only, under one of the trusted download prefixes once "." and ".." segments are
+    // resolved, and a .zip.
     // Local URLs are accepted only in test mode.
     private static bool TrustedDownload(string url)
     {
@@ -183,7 +184,7 @@ internal static class Updater
         Uri u;
         return Uri.TryCreate(url, UriKind.Absolute, out u) &&
             u.Scheme == Uri.UriSchemeHttps &&
-            TrustedDownloadPrefixes.Any(p => url.StartsWith(p, StringComparison.Ordinal)) &&
+            TrustedDownloadPrefixes.Any(p => u.AbsoluteUri.StartsWith(p, StringComparison.Ordinal)) &&
             u.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
     }
 

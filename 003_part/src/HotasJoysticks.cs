@@ -99,6 +99,8 @@ sealed class HotasJoysticks : IHotasReader, IDisposable
                     Close(handles[i]);
                     handles[i] = IntPtr.Zero;
                 }
+                // A kept handle keeps its device, so no other slot opens it again.
+                else if (handles[i] != IntPtr.Zero) used.Add(deviceIds[i]);
             var ids = new List<uint>();
             // The list is read as 4-byte joystick IDs.
             for (int i = 0; i < count; i++) ids.Add((uint)Marshal.ReadInt32(array, i * 4));

@@ -139,8 +139,9 @@ internal static class HotasModel
         if (value.Virtual != null)
             foreach (var entry in value.Virtual)
             {
-                string nativeName;
-                if (native.TryGetValue(Signal(Group.Virtual, entry.Value), out nativeName))
+                string nativeName, signal = Signal(Group.Virtual, entry.Value);
+                // A virtual axis is keyed as a whole axis; its side also meets a native axis side.
+                if (native.TryGetValue(signal, out nativeName) || (KindOf(Group.Virtual, entry.Value) == Axis && native.TryGetValue(signal + entry.Value.Direction, out nativeName)))
                     overlaps.Add(Describe(value, entry.Value, Group.Virtual) + " drives both " + nativeName +
                         " in the game and " + entry.Key + " in Flight Control. The game does not pause its own bindings while a wheel is open. " +
                         "For one button that acts in flight and in wheels, use Right trigger (fire) or a Flight Control button with a quick-press action instead of the game action");

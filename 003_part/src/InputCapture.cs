@@ -68,6 +68,8 @@ sealed class InputCapture
             return;
         }
         track.Last = raw;
+        // A centred hat rests, so a direction held at the start counts when pressed again.
+        if (kind == "Hat" && raw == 0) track.Baseline = 0;
         if (raw < track.Min) track.Min = raw;
         if (raw > track.Max) track.Max = raw;
         // The first snapshot a digital control leaves its resting value is when it was pressed;

@@ -36,6 +36,7 @@ internal static class SdlProbe
     static extern bool SetDllDirectory(string path);
 
     [DllImport("SDL3.dll", EntryPoint = "SDL_Init", CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     static extern bool S3_Init(uint flags);
     [DllImport("SDL3.dll", EntryPoint = "SDL_GetJoysticks", CallingConvention = CallingConvention.Cdecl)]
     static extern IntPtr S3_GetJoysticks(out int count);

@@ -126,7 +126,7 @@ internal static class Installer
         // Only a whole line with slot 0 to 3 counts; anything else means no preferred slot (-1).
         var slotMatch = Regex.Match(config ?? "", @"(?im)^XInputSlot\s*=\s*([0-3])\s*$");
         int preferredSlot = slotMatch.Success ? int.Parse(slotMatch.Groups[1].Value) : -1;
-        string joystick = config != null ? Regex.Match(config, @"(?im)^Joystick\s*=\s*([^\r\n]+)").Groups[1].Value.Trim() : "";
+        string joystick = config != null ? Regex.Match(config, @"(?im)^Joystick\s*=[ \t]*([^\r\n]+)").Groups[1].Value.Trim() : "";
         string axisState = Path.Combine(root, "GamepadMods", "FotG_Gamepad_Wheel", "engine-axes.txt");
         string priorAxisState = File.Exists(axisState) ? File.ReadAllText(axisState).Trim() : "";
         string axisMap = "X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS";   // engine-native default for an SDL3 build

@@ -70,6 +70,9 @@ public class CockpitTests
             Dialogs(() => Click(form, "RESTORE BACKUP"));
             Assert.Equal(before, File.ReadAllText(pilot));
             Assert.Equal(9, F<NumericUpDown>(form, "sensitivity").Value);
+            // Restored again, it takes the same backup, not the snapshot the first restore made.
+            Dialogs(() => Click(form, "RESTORE BACKUP"));
+            Assert.Equal(before, File.ReadAllText(pilot));
         }
     }
 
@@ -98,6 +101,9 @@ public class CockpitTests
             Assert.True(F<Control>(form, "hotasPage").Visible && F<Control>(form, "hotasFooter").Visible && F<Control>(form, "nativeFooter").Parent == null);
             Click(form, "SIMPLE");
             Assert.True(F<Control>(form, "flightPage").Visible && !F<Control>(form, "hotasPage").Visible && !F<Control>(form, "hotasTab").Enabled && F<Control>(form, "nativeFooter").Visible);
+            // Embedded, narrowed to the compact footer and widened again: its label keeps to one column.
+            form.SetEmbedded(); form.Width = 700; Assert.Equal(2, F<TableLayoutPanel>(form, "nativeFooter").ColumnCount);
+            form.Width = 1400; Assert.Equal(1, F<TableLayoutPanel>(form, "nativeFooter").GetColumnSpan(F<Control>(form, "nativeFooterLabel")));
         }
     }
 
@@ -176,5 +182,11 @@ public class CockpitTests
         string log = Path.Combine(Temp(), "shell.log");
         Assert.Equal(new[] { "Update Flight Control", "Flight Control" }, Update(Manifest(new string('0', 64)), log));
         Assert.False(File.Exists(log));
+        // A trusted prefix followed by ".." leaves the download path once resolved.
+        string manifest = Path.Combine(Temp(), "update.json");
+        File.WriteAllText(manifest, "{\"schema\":1,\"latest\":{\"version\":\"9.9.9\",\"url\":\"https://valtator.dev/games/FotGFlightControl/download/../hotas/x.zip\",\"sha256\":\"" + new string('0', 64) + "\",\"size\":1}}");
+        Environment.SetEnvironmentVariable("FLIGHTCONTROL_UPDATE_URL", new Uri(manifest).AbsoluteUri);
+        try { Assert.Throws<InvalidDataException>(() => Updater.Check(1000)); }
+        finally { Environment.SetEnvironmentVariable("FLIGHTCONTROL_UPDATE_URL", null); }
     }
 }

@@ -109,6 +109,7 @@ public class HotasTests : IDisposable
         using (var form = Page(Game()))
         {
             Select(form, "Pitch"); Call(form, "HotasCanvasClicked", "Axis", 1, 0);
+            Select(form, "Roll"); Call(form, "HotasCanvasClicked", "Axis", 0, 0);
             Assert.Empty(Dialogs(() => Click(form, "Axes…"), dialog =>
             {
                 Click(dialog, "Precision (experimental)");
@@ -117,8 +118,14 @@ public class HotasTests : IDisposable
                 // At rest with a small wobble, then swept end to end.
                 for (int i = 0; i < 210; i++) { Joys(stickAxes: "0," + (i < 60 ? 140 + (i % 5 - 2) * 30 : (int)(Math.Sin(i / 12.0) * 30000)) + ",0,0"); Call(dialog, "Tick"); }
                 Assert.StartsWith("Calibrated. Recommended dead zone:", F<Label>(dialog, "calNote").Text);
+                // Another axis takes neither a running calibration nor the last recommendation.
+                Click(dialog, "Calibrate…"); Call(dialog, "Tick");
+                F<ListBox>(dialog, "axes").SelectedItem = "Roll";
+                for (int i = 0; i < 210; i++) { string v = "" + (int)(Math.Sin(i / 12.0) * 30000); Joys(stickAxes: v + "," + v + ",0,0"); Call(dialog, "Tick"); }
+                Assert.Single(Dialogs(() => Click(dialog, "Use recommended dead zone")));
                 dialog.Close();
             }).Skip(1));
+            Assert.Null(Profile(form).FlightAxes["Roll"].Shape);
             var pitch = Profile(form).FlightAxes["Pitch"];
             Assert.Equal("Precision", Profile(form).AxisMode);
             Assert.Equal(new[] { 0.2, 0.4 }, new[] { pitch.Shape.Deadzone, pitch.Shape.Curve });
@@ -199,6 +206,10 @@ public class HotasTests : IDisposable
             Assert.Equal(before, File.ReadAllText(Table(game)));
             Click(form, "Clear");
             Assert.Empty(Dialogs(() => Click(form, "APPLY TO PILOT")));
+            // One axis side for a game action and a Flight Control button is noted.
+            Select(form, "Afterburner"); Call(form, "HotasCanvasClicked", "Axis", 2, 0);
+            Select(form, "Select / confirm (A)"); Call(form, "HotasCanvasClicked", "Axis", 2, 0);
+            Assert.Contains("Stand-in Flig… / Axis 3 high side drives both Afterburner", F<Label>(form, "hotasIssues").Text);
         }
         string table = File.ReadAllText(Table(game)), prefs = Path.GetDirectoryName(Path.GetDirectoryName(Players(game)));
         Assert.Contains(";; Flight Control HOTAS BEGIN", table); Assert.Contains("JOY_PITCH_AXIS", table);

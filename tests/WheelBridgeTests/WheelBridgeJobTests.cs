@@ -92,6 +92,14 @@ public class WheelBridgeJobTests : IDisposable
         Assert.Contains("device 1 03000000A30600000C07000000000000 connected=True", text);
         Assert.Contains("mask=9 pitch=15522 yaw=0 roll=0 throttle=32767", text);
         Assert.Contains("connected=True buttons=4096 lt=0 rt=255", text);
+        // Two slots for one stick with no serials: attached again, the stick stays with one slot.
+        Environment.SetEnvironmentVariable("STUB_DEVICES", Path.Combine(work, "devices.txt"));
+        File.WriteAllText(map, "{\"Version\":1,\"Devices\":[{\"Guid\":\"03000000A30600000B07000000000000\"},{\"Guid\":\"03000000A30600000B07000000000000\"}],\"Controls\":{}}");
+        using (var reader = new HotasJoysticks(Path.Combine(game, "kn_portable/Library/bin/FSO_2601SDL3-26.0.1-1")))
+        {
+            reader.Attach(HotasMapFile.Load(map)); reader.Attach(HotasMapFile.Load(map));
+            Assert.True(reader.Connected(0)); Assert.False(reader.Connected(1));
+        }
     }
 
     [Fact]
