@@ -240,6 +240,8 @@ internal partial class ControllerSetup : Form
         catch (Exception error)
         {
             hotasProfile = null;
+            // With no pilot behind the form there is no file to keep or to tell of.
+            if (string.IsNullOrEmpty(prefs)) return;
             // The unreadable file is backed up before a new profile is saved over it.
             BackUpHotasWorkingProfile();
             hotasNotice = "Your saved HOTAS profile could not be read, so it was kept as a backup: " + error.Message;
@@ -317,8 +319,9 @@ internal partial class ControllerSetup : Form
         bool copied = false;
         try
         {
+            if (string.IsNullOrEmpty(prefs)) return;
             string path = HotasProfilePath();
-            if (string.IsNullOrEmpty(prefs) || !File.Exists(path)) return;
+            if (!File.Exists(path)) return;
             // The timestamp has one-second resolution and overwrite is on, so two backups within
             // the same second replace each other.
             File.Copy(path, path + ".bak-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true);

@@ -261,6 +261,7 @@ public class HotasTests : IDisposable
     [InlineData("--hotas-captest OUT CAPS", "picture: OUT.2.png (Stand-in Throttle)")]
     [InlineData("--hotas-flowtest GAME OUT", "PASS")]
     [InlineData("--render-hotas OUT", null)]
+    [InlineData("--render-hotas OUT live GAME listen", null)]
     [InlineData("--render-axes OUT lever", null)]
     public void CommandLineModeWritesItsReportAndExitsZero(string line, string expected)
     {
