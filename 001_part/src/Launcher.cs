@@ -15,10 +15,10 @@ static class Launcher {
             bool config = Path.GetFileNameWithoutExtension(Application.ExecutablePath).StartsWith("Configure", StringComparison.OrdinalIgnoreCase);
             // The leading space is required: "Game VR" matches, "GameVR" does not.
             bool vr = Path.GetFileNameWithoutExtension(Application.ExecutablePath).EndsWith(" VR", StringComparison.OrdinalIgnoreCase);
-            string bridge = config ? Path.Combine(dir, @"ControllerSetup\ControllerSetup.exe") : Path.Combine(dir, "WheelBridge.exe");
+            string target = config ? Path.Combine(dir, @"ControllerSetup\ControllerSetup.exe") : Path.Combine(dir, "WheelBridge.exe");
             // Caught below, so this install hint is shown as the error dialog.
-            if (!File.Exists(bridge)) throw new FileNotFoundException("Gamepad Wheel is missing. Run Setup.exe to install or repair it.");
-            ProcessStartInfo info = new ProcessStartInfo(bridge);
+            if (!File.Exists(target)) throw new FileNotFoundException("Gamepad Wheel is missing. Run Setup.exe to install or repair it.");
+            ProcessStartInfo info = new ProcessStartInfo(target);
             info.WorkingDirectory = game;
             info.UseShellExecute = false;
             // Trailing backslash is trimmed so a root folder like C:\ cannot escape the closing
