@@ -422,7 +422,7 @@ internal sealed class Bridge : ApplicationContext {
 				// Alt is released in finally, so a failed tap cannot leave it stuck down. Codes
 				// 257..259 send a scan tap now and a shifted extended scan tap 140 ms later (see
 				// the next check).
-				if (active2 && mode != "WAIT" && !dialogReported && !modal) { if (pendingMissionKey == LB) { WinInput.Key(0x12, true); try { WinInput.Tap(0x57); } finally { WinInput.Key(0x12, false); } } else if (pendingMissionKey >= 257 && pendingMissionKey <= 259) { pendingPowerScan = pendingMissionKey == 257 ? (ushort)0x4F : pendingMissionKey == 258 ? (ushort)0x49 : (ushort)0x51; WinInput.ScanTap(pendingPowerScan, true); pendingPowerSecondAt = now + 140; } else WinInput.Tap(pendingMissionKey); }
+				if (active2 && mode != "WAIT" && !dialogReported && !modal) { if (pendingMissionKey == 0x100) { WinInput.Key(0x12, true); try { WinInput.Tap(0x57); } finally { WinInput.Key(0x12, false); } } else if (pendingMissionKey >= 257 && pendingMissionKey <= 259) { pendingPowerScan = pendingMissionKey == 257 ? (ushort)0x4F : pendingMissionKey == 258 ? (ushort)0x49 : (ushort)0x51; WinInput.ScanTap(pendingPowerScan, true); pendingPowerSecondAt = now + 140; } else WinInput.Tap(pendingMissionKey); }
 				// The key is consumed even when it could not be sent, so it never fires late once
 				// focus returns.
 				pendingMissionKey = 0;
