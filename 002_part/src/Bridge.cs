@@ -401,44 +401,44 @@ internal sealed class Bridge : ApplicationContext {
 				flightState = HotasPad.ComposeFlight(hotasMap, hotas);
 				if (flightState.Mask != 0) attached = true;
 			} else flightState = new HotasFlightState();
-			bool active2 = focused && attached;
+			bool active = focused && attached;
 			if (waitingForDialogRelease) {
 				// Hold off handling input until the player has physically let go —
 				// otherwise a sustained press both dismisses the modal and fires the
 				// boundary action in one go.
-				if (active2) {
+				if (active) {
 					// The 48 threshold is the same one the triggers use to count as pressed, so a
 					// trigger resting below it does not block release.
 					if (state.Pad.Buttons == 0 && state.Pad.LeftTrigger <= 48 && state.Pad.RightTrigger <= 48)
 						waitingForDialogRelease = false;
-					else active2 = false;
+					else active = false;
 				}
 			}
 			// Losing focus or the controller releases every held key and mouse button once, on the
 			// transition, so nothing stays down in another window.
-			if (!active2 && wasFocused) { Release(); previousButtons = 0; modal = false; pendingWheelUntil = 0; }
-			wasFocused = active2;
+			if (!active && wasFocused) { Release(); previousButtons = 0; modal = false; pendingWheelUntil = 0; }
+			wasFocused = active;
 			if (pendingMissionKey != 0) {
 				// Alt is released in finally, so a failed tap cannot leave it stuck down. Codes
 				// 257..259 send a scan tap now and a shifted extended scan tap 140 ms later (see
 				// the next check).
-				if (active2 && mode != "WAIT" && !dialogReported && !modal) { if (pendingMissionKey == 0x100) { WinInput.Key(0x12, true); try { WinInput.Tap(0x57); } finally { WinInput.Key(0x12, false); } } else if (pendingMissionKey >= 257 && pendingMissionKey <= 259) { pendingPowerScan = pendingMissionKey == 257 ? (ushort)0x4F : pendingMissionKey == 258 ? (ushort)0x49 : (ushort)0x51; WinInput.ScanTap(pendingPowerScan, true); pendingPowerSecondAt = now + 140; } else WinInput.Tap(pendingMissionKey); }
+				if (active && mode != "WAIT" && !dialogReported && !modal) { if (pendingMissionKey == 0x100) { WinInput.Key(0x12, true); try { WinInput.Tap(0x57); } finally { WinInput.Key(0x12, false); } } else if (pendingMissionKey >= 257 && pendingMissionKey <= 259) { pendingPowerScan = pendingMissionKey == 257 ? (ushort)0x4F : pendingMissionKey == 258 ? (ushort)0x49 : (ushort)0x51; WinInput.ScanTap(pendingPowerScan, true); pendingPowerSecondAt = now + 140; } else WinInput.Tap(pendingMissionKey); }
 				// The key is consumed even when it could not be sent, so it never fires late once
 				// focus returns.
 				pendingMissionKey = 0;
 			}
 			// The second half of a power key is also dropped, not delayed, if the game is not
 			// ready when it falls due.
-			if (pendingPowerScan != 0 && now >= pendingPowerSecondAt) { if (active2 && mode != "WAIT" && !dialogReported && !modal) WinInput.ShiftExtendedScanTap(pendingPowerScan); pendingPowerScan = 0; }
-			if (active2 && mode != "WAIT") HandleInput(state.Pad, dt, now);
+			if (pendingPowerScan != 0 && now >= pendingPowerSecondAt) { if (active && mode != "WAIT" && !dialogReported && !modal) WinInput.ShiftExtendedScanTap(pendingPowerScan); pendingPowerScan = 0; }
+			if (active && mode != "WAIT") HandleInput(state.Pad, dt, now);
 			XPad emitPad = state.Pad;
-			if (active2 && mode == "FLIGHT" && !modal) {
+			if (active && mode == "FLIGHT" && !modal) {
 				HyperspaceGesture.Decision hd = hyperspace.Update(state.Pad.Buttons, now);
 				// The hyperspace gesture may rewrite the buttons published to the scripts, while
 				// HandleInput has already seen the raw ones.
 				emitPad.Buttons = (ushort)hd.Buttons; if (hd.Jump) WinInput.Tap(0x0D);
 			} else hyperspace.Reset();
-			try { Publish(emitPad, active2, now); } catch (IOException) { }
+			try { Publish(emitPad, active, now); } catch (IOException) { }
 			string status = !attached ? (preferredSlot >= 0 ? "Wheel: XInput " + preferredSlot + " disconnected" : "Wheel: controller disconnected") : (!focused ? "Wheel: waiting for FotG" : "Wheel: " + mode + " / " + (haveXInput ? "XInput " + slot : "") + (hotasActive ? (haveXInput ? " + HOTAS" : "HOTAS") : ""));
 			if (status != latestStatus) { tray.Text = status; latestStatus = status; }
 		} catch (Exception ex) {
