@@ -40,9 +40,9 @@ static class GameLayout {
         try {
             string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KnossosNET", "settings.json");
             if (!File.Exists(settings)) {
-                string[] modes = Directory.Exists(Path.GetDirectoryName(settings)) ? Directory.GetDirectories(Path.GetDirectoryName(settings)) : new string[0];
-                foreach (string mode in modes) {
-                    if (File.Exists(Path.Combine(mode, "settings.json"))) { settings = Path.Combine(mode, "settings.json"); break; }
+                string[] subfolders = Directory.Exists(Path.GetDirectoryName(settings)) ? Directory.GetDirectories(Path.GetDirectoryName(settings)) : new string[0];
+                foreach (string subfolder in subfolders) {
+                    if (File.Exists(Path.Combine(subfolder, "settings.json"))) { settings = Path.Combine(subfolder, "settings.json"); break; }
                 }
             }
             if (!File.Exists(settings)) { return ""; }
