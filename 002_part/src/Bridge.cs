@@ -159,7 +159,6 @@ internal sealed class Bridge : ApplicationContext {
 		if (engine == null)
 			throw new FileNotFoundException("The Fate of the Galaxy engine (FSO) was not found in the game "
 				+ "library's bin folder. Launch the game once from Knossos, then try again.");
-		string exe = engine.Exe;
 		string basePath = GameLayout.Rel(root, "FotG_R\\FotG_R-" + version);
 		StringBuilder mods = new StringBuilder("GamepadMods\\FotG_Gamepad_Wheel");
 		if (!string.IsNullOrEmpty(extraMod)) {
@@ -176,7 +175,7 @@ internal sealed class Bridge : ApplicationContext {
 		// The wheel mod goes first in the -mod list, then the optional mission pack, then the base
 		// release.
 		foreach (string dataFolder in GameDataFolders(root, basePath)) mods.Append(',').Append(dataFolder);
-		ProcessStartInfo start = new ProcessStartInfo(exe) { WorkingDirectory = root, UseShellExecute = false };
+		ProcessStartInfo start = new ProcessStartInfo(engine.Exe) { WorkingDirectory = root, UseShellExecute = false };
 		start.EnvironmentVariables["FSO_PREFERENCES_PATH"] = preferences;
 		start.Arguments = "-mod \"" + mods + "\"" + EngineFlags(vrMode);
 		game = Process.Start(start);
