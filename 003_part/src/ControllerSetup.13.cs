@@ -1,6 +1,6 @@
 internal partial class ControllerSetup : System.Windows.Forms.Form {
-    static System.Func<HardwareInput, int> fw, gj;
-    static System.Func<HardwareInput, HardwareInput> gi;
+    static System.Func<HardwareInput, int> cachedDemoInputValue, cachedAlternateDemoInputValue;
+    static System.Func<HardwareInput, HardwareInput> cachedCopyInput;
     private static int InputCount(HardwareDevice d) {
         return d.Inputs.Count;
     }
@@ -12,10 +12,10 @@ internal partial class ControllerSetup : System.Windows.Forms.Form {
         device.Inventory = inv;
         // The delegate is built on the first call and then reused, so every demo device created
         // here shares one value source.
-        if (fw == null) {
-            fw = new System.Func<HardwareInput, int>(DemoInputValue);
+        if (cachedDemoInputValue == null) {
+            cachedDemoInputValue = new System.Func<HardwareInput, int>(DemoInputValue);
         }
-        device.Source = fw;
+        device.Source = cachedDemoInputValue;
         return device;
     }
     private static bool IsDevicePresent(FlightDevices.HardwareSession.Device m) {
@@ -72,17 +72,17 @@ internal partial class ControllerSetup : System.Windows.Forms.Form {
         HardwareDevice copy = new HardwareDevice();
         copy.Name = inv.Name;
         copy.Guid = inv.Guid;
-        if (gi == null) {
-            gi = new System.Func<HardwareInput, HardwareInput>(CopyInput);
+        if (cachedCopyInput == null) {
+            cachedCopyInput = new System.Func<HardwareInput, HardwareInput>(CopyInput);
         }
         // Each input is rebuilt through CopyInput, so the copy holds new HardwareInput objects
         // rather than the ones in inv.
-        copy.Inputs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(inv.Inputs, gi));
+        copy.Inputs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(inv.Inputs, cachedCopyInput));
         device.Inventory = copy;
-        if (gj == null) {
-            gj = new System.Func<HardwareInput, int>(AlternateDemoInputValue);
+        if (cachedAlternateDemoInputValue == null) {
+            cachedAlternateDemoInputValue = new System.Func<HardwareInput, int>(AlternateDemoInputValue);
         }
-        device.Source = gj;
+        device.Source = cachedAlternateDemoInputValue;
         return device;
     }
     private static bool IsDeviceMapped(FlightDevices.HardwareSession.Device m) {
