@@ -152,7 +152,7 @@ partial class ControllerSetup : Form {
         public void RefreshHolds()
         {
             for (int i = 0; i < TapButtons.Length; i++)
-                if (holds[i] != null) { ButtonAction a = taps[i].SelectedItem as ButtonAction; bool base2 = useHolds.Checked && a != null && !a.Held; holds[i].Enabled = base2; }
+                if (holds[i] != null) { ButtonAction a = taps[i].SelectedItem as ButtonAction; holds[i].Enabled = useHolds.Checked && a != null && !a.Held; }
         }
 
         public void OnTapChanged(object param0, EventArgs param1)
