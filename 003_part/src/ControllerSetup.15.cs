@@ -155,12 +155,12 @@ partial class ControllerSetup : Form {
                 if (holds[i] != null) { ButtonAction a = taps[i].SelectedItem as ButtonAction; holds[i].Enabled = useHolds.Checked && a != null && !a.Held; }
         }
 
-        public void OnTapChanged(object param0, EventArgs param1)
+        public void OnTapChanged(object sender, EventArgs e)
         {
             refresh();
         }
 
-        public void OnUseHoldsChanged(object param0, EventArgs param1)
+        public void OnUseHoldsChanged(object sender, EventArgs e)
         {
             refresh();
         }
@@ -171,27 +171,27 @@ partial class ControllerSetup : Form {
             // on.
             duration.Enabled = useHolds.Checked || r3Default.Checked || rbDefault.Checked || l3Default.Checked || lbDefault.Checked;
         }
-        public void OnHoldsToggled(object param0, EventArgs param1)
+        public void OnHoldsToggled(object sender, EventArgs e)
         {
             refreshDuration();
         }
 
-        public void OnR3Toggled(object param0, EventArgs param1)
+        public void OnR3Toggled(object sender, EventArgs e)
         {
             refreshDuration();
         }
 
-        public void OnRbToggled(object param0, EventArgs param1)
+        public void OnRbToggled(object sender, EventArgs e)
         {
             refreshDuration();
         }
 
-        public void OnL3Toggled(object param0, EventArgs param1)
+        public void OnL3Toggled(object sender, EventArgs e)
         {
             refreshDuration();
         }
 
-        public void OnLbToggled(object param0, EventArgs param1)
+        public void OnLbToggled(object sender, EventArgs e)
         {
             refreshDuration();
         }
@@ -234,17 +234,17 @@ partial class ControllerSetup : Form {
             form.lbTorpedoHoldEnabled = lbDefault.Checked;
             form.holdLayerMs = (int)duration.Value;
         }
-        public void OnTapSelected(object param0, EventArgs param1)
+        public void OnTapSelected(object sender, EventArgs e)
         {
             capture();
         }
 
-        public void OnHoldSelected(object param0, EventArgs param1)
+        public void OnHoldSelected(object sender, EventArgs e)
         {
             capture();
         }
 
-        public void OnDurationChanged(object param0, EventArgs param1)
+        public void OnDurationChanged(object sender, EventArgs e)
         {
             capture();
         }
@@ -353,7 +353,7 @@ partial class ControllerSetup : Form {
         public string title;
         public ControllerSetup form;
 
-        public void Run(object param0)
+        public void Run(object state)
         {
             string setup = null, error = null;
             // Download progress is marshalled to the UI thread with BeginInvoke and shown in the
