@@ -92,7 +92,7 @@ internal static class Installer
             throw new InstallException("Close the Gamepad Wheel settings app and controller bridge before installing or repairing.");
         // This Flight Control build hand-writes the v1.1.x control table: refuse a layout it does not
         // recognise rather than install a controller layout scrambled by matching by position alone.
-        try { Presets.Build(root, version, "X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS"); }
+        try { Presets.Build(root, version, Presets.Sdl3Axes); }
         catch (Exception ex) { throw new InstallException("The control defaults of Fate of the Galaxy " + version + " are not in a layout Flight Control recognises, so nothing was changed. Wait for a Flight Control update for this version. Details: " + ex.Message); }
         string prefs = Path.Combine(GameLayout.Prefs(root), "data");
         if (!o.SkipPilotReservation)
@@ -129,7 +129,7 @@ internal static class Installer
         string joystick = config != null ? Regex.Match(config, @"(?im)^Joystick\s*=[ \t]*([^\r\n]+)").Groups[1].Value.Trim() : "";
         string axisState = Path.Combine(root, "GamepadMods", "FotG_Gamepad_Wheel", "engine-axes.txt");
         string priorAxisState = File.Exists(axisState) ? File.ReadAllText(axisState).Trim() : "";
-        string axisMap = "X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS";   // engine-native default for an SDL3 build
+        string axisMap = Presets.Sdl3Axes;   // engine-native default for an SDL3 build
         List<SdlPad> pads;
         if (engine.Sdl3)
         {
@@ -143,7 +143,7 @@ internal static class Installer
             // A recorded map is reused only if an SDL2 engine wrote it, for example "sdl2
             // X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS". An "sdl3 ..." record falls back to the default.
             var priorMap = Regex.Match(priorAxisState, @"^sdl2 (?<map>[A-Z_,]+)$", RegexOptions.IgnoreCase);
-            axisMap = priorMap.Success ? priorMap.Groups["map"].Value : "X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS";
+            axisMap = priorMap.Success ? priorMap.Groups["map"].Value : Presets.Sdl3Axes;
         }
         string pick = null;
         SdlPad chosen = null;
@@ -327,7 +327,7 @@ internal static class Installer
         // outright rather than reshape an unknown or older table into an arbitrary layout.
         if (!File.Exists(coreTable))
             throw new InstallException("This Flight Control build supports Fate of the Galaxy 2.0.2 only, and its control table was not found at " + coreTable + ". Nothing was changed.");
-        string merged = Presets.FromTable(File.ReadAllText(coreTable), "X_AXIS,Y_AXIS,Z_AXIS,RX_AXIS", true);
+        string merged = Presets.FromTable(File.ReadAllText(coreTable), Presets.Sdl3Axes, true);
         var presetBlocks = Regex.Matches(merged, @"(?ms)^#ControlConfigOverride\b.*?^#End\b");
         if (presetBlocks.Count != 3) throw new InstallException("Unexpected FotG 2 control presets.");
         // The first preset block is replaced by a copy of the second renamed "default". Value and
