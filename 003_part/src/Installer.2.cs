@@ -78,8 +78,8 @@ internal static class Installer
         string sdlName = engine.Sdl3 ? "sdl3" : "sdl2";
         log("Engine: " + engine.Label);
         // The limit is raised above the serializer's default so a large manifest still parses.
-        var serializerProbe = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
-        var manifest = serializerProbe.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Release(root, version), "mod.json")));
+        var serializer = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
+        var manifest = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Release(root, version), "mod.json")));
         // The manifest's own version must equal the folder's version exactly.
         if (manifest == null
             || !manifest.ContainsKey("version")
