@@ -50,7 +50,7 @@ internal sealed class TargetingTitle : Control
         float width = Width / scale;
         using (Pen grid = new Pen(Color.FromArgb(103, 87, 20))) using (Pen gold = new Pen(Gold, 1.6f))
         using (Pen red = new Pen(Red, 1.5f)) using (SolidBrush green = new SolidBrush(Green))
-        using (SolidBrush gold2 = new SolidBrush(Gold)) using (Font title = new Font("Consolas", 16f * 1.5f, FontStyle.Bold, GraphicsUnit.Pixel))
+        using (SolidBrush goldBrush = new SolidBrush(Gold)) using (Font title = new Font("Consolas", 16f * 1.5f, FontStyle.Bold, GraphicsUnit.Pixel))
         using (Font small = new Font("Consolas", 10f, FontStyle.Regular, GraphicsUnit.Pixel))
         {
             if (logo != null)
@@ -59,7 +59,7 @@ internal sealed class TargetingTitle : Control
                 float inset = logo.Width * 0.08f;
                 g.DrawImage(logo, new RectangleF(0, 1, 78, 78), new RectangleF(inset, inset, logo.Width - 2 * inset, logo.Height - 2 * inset), GraphicsUnit.Pixel);
             }
-            g.DrawString("FLIGHT CONTROL", title, gold2, 84f, 13f);
+            g.DrawString("FLIGHT CONTROL", title, goldBrush, 84f, 13f);
             g.DrawString("TARGETING COMPUTER  /  HANDHELD CONFIGURATION", small, green, 86f, 48f);
 
             // The box is at most 195 wide and never starts left of 395, clear of the title text.
