@@ -212,7 +212,7 @@ internal sealed class HotasCanvas : Control
 			foreach (var w in widgets)
 			{
 				RectangleF r = Pixels(w);
-				int raw = Online ? Read(w.Kind, w.Index) : (w.Kind == "Axis" ? 0 : 0);
+				int raw = Online ? Read(w.Kind, w.Index) : 0;
 				string key = w.Kind + ":" + w.Index;
 				string label;
 				bool assigned = Labels.TryGetValue(key, out label);
@@ -334,7 +334,7 @@ internal sealed class HotasCanvas : Control
 
 	// ---- placement ---------------------------------------------------------------------
 
-	HotasCanvas.Widget dragging;
+	Widget dragging;
 	string hoverText;
 	PointF grabOffset;
 
