@@ -222,7 +222,7 @@ internal sealed class HotasCanvas : Control
 					// does not count.
 					assigned = false;
 					var names = new List<string>();
-					foreach (int trigger in new int[] { 1, 2, 4, 8 })
+					foreach (int trigger in new int[] { HotasModel.HatUp, HotasModel.HatRight, HotasModel.HatDown, HotasModel.HatLeft })
 					{
 						string bound;
 						if (Labels.TryGetValue(key + ":" + trigger, out bound)) { assigned = true; names.Add(bound); }
@@ -307,8 +307,8 @@ internal sealed class HotasCanvas : Control
 		float reach = side * 0.34f;
 		// The four directions of the hat, each lit when something is bound to it.
 		// (bit, dx, dy, arrow)
-		var spokes = new[] { new { Bit = 1, X = 0f, Y = -1f, T = "↑" }, new { Bit = 2, X = 1f, Y = 0f, T = "→" },
-		                     new { Bit = 4, X = 0f, Y = 1f, T = "↓" }, new { Bit = 8, X = -1f, Y = 0f, T = "←" } };
+		var spokes = new[] { new { Bit = HotasModel.HatUp, X = 0f, Y = -1f, T = "↑" }, new { Bit = HotasModel.HatRight, X = 1f, Y = 0f, T = "→" },
+		                     new { Bit = HotasModel.HatDown, X = 0f, Y = 1f, T = "↓" }, new { Bit = HotasModel.HatLeft, X = -1f, Y = 0f, T = "←" } };
 		foreach (var spoke in spokes)
 		{
 			string bound;
@@ -322,10 +322,10 @@ internal sealed class HotasCanvas : Control
 		// the cap, turned to the way it is being pushed
 		float dx = 0, dy = 0;
 		// Opposite bits cancel each other. Two adjacent bits move the cap diagonally.
-		if ((raw & 1) != 0) dy -= 1;
-		if ((raw & 4) != 0) dy += 1;
-		if ((raw & 2) != 0) dx += 1;
-		if ((raw & 8) != 0) dx -= 1;
+		if ((raw & HotasModel.HatUp) != 0) dy -= 1;
+		if ((raw & HotasModel.HatDown) != 0) dy += 1;
+		if ((raw & HotasModel.HatRight) != 0) dx += 1;
+		if ((raw & HotasModel.HatLeft) != 0) dx -= 1;
 		using (var cap = new SolidBrush(raw != 0 ? Green : Color.FromArgb(150, Dim)))
 			g.FillEllipse(cap, cx + dx * side * 0.17f - 5, cy + dy * side * 0.17f - 5, 10, 10);
 		using (var text = new SolidBrush(Color.White))
@@ -368,7 +368,7 @@ internal sealed class HotasCanvas : Control
 			float dx = e.X - (rect.X + rect.Width / 2), dy = e.Y - (rect.Y + rect.Height / 2);
 			// The dominant axis picks the side. Ties go to up or down, and positive dy is downward
 			// on screen, so it maps to 4.
-			direction = Math.Abs(dx) > Math.Abs(dy) ? (dx > 0 ? 2 : 8) : (dy > 0 ? 4 : 1);
+			direction = Math.Abs(dx) > Math.Abs(dy) ? (dx > 0 ? HotasModel.HatRight : HotasModel.HatLeft) : (dy > 0 ? HotasModel.HatDown : HotasModel.HatUp);
 		}
 		if (InputClicked != null) InputClicked(hit.Kind, hit.Index, direction);
 	}
@@ -390,7 +390,7 @@ internal sealed class HotasCanvas : Control
 				{
 					// A hat lists what each of its directions is assigned to.
 					var names = new List<string>();
-					foreach (int bit in new int[] { 1, 2, 4, 8 })
+					foreach (int bit in new int[] { HotasModel.HatUp, HotasModel.HatRight, HotasModel.HatDown, HotasModel.HatLeft })
 					{
 						string bound;
 						if (Labels.TryGetValue("Hat:" + hit.Index + ":" + bit, out bound)) names.Add(bound);
