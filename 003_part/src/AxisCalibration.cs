@@ -235,13 +235,13 @@ internal sealed class AxisPlot : Control
 
                 if (Online)
                 {
-                    int a = Settings.Calibrated ? Settings.CalMin : -32768, b = Settings.Calibrated ? Settings.CalMax : 32767, cc = Settings.Calibrated ? Settings.CalCenter : 0;
+                    int min = Settings.Calibrated ? Settings.CalMin : -32768, max = Settings.Calibrated ? Settings.CalMax : 32767, center = Settings.Calibrated ? Settings.CalCenter : 0;
                     double travel;
                     if (Lever)
                     {
                         // Equal ends would divide by zero, so a zero-width range reads as 0, here
                         // and on each side below.
-                        double t = b == a ? 0 : Math.Max(0, Math.Min(1, (double)(Raw - a) / (b - a)));
+                        double t = max == min ? 0 : Math.Max(0, Math.Min(1, (double)(Raw - min) / (max - min)));
                         bool up = !Settings.Invert;
                         // Without Invert the position is flipped, so a reading at the calibrated
                         // minimum plots at the right end.
@@ -251,7 +251,7 @@ internal sealed class AxisPlot : Control
                     {
                         // Each half is scaled by its own span from centre, so an off-centre rest
                         // point still reaches -1 and 1.
-                        travel = Raw >= cc ? (b == cc ? 0 : (double)(Raw - cc) / (b - cc)) : (a == cc ? 0 : (double)(Raw - cc) / (cc - a));
+                        travel = Raw >= center ? (max == center ? 0 : (double)(Raw - center) / (max - center)) : (min == center ? 0 : (double)(Raw - center) / (center - min));
                         travel = Math.Max(-1, Math.Min(1, travel));
                         if (Settings.Invert) travel = -travel;
                     }
