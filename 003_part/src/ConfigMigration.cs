@@ -91,12 +91,12 @@ internal static class ConfigMigration
         }
 
         // The header is found again because the edits above shift every later position.
-        var at2 = Regex.Match(config, @"FotGWheelConfig\s*=\s*\{");
+        var header = Regex.Match(config, @"FotGWheelConfig\s*=\s*\{");
         // config_version goes first, right after the opening brace, followed by each added key on
         // its own line.
         string insert = nl + "  config_version = " + 1 + "," +
             string.Join("", added.Select(a => nl + a).ToArray());
-        return config.Insert(at2.Index + at2.Length, insert);
+        return config.Insert(header.Index + header.Length, insert);
     }
 
     /// <summary>
@@ -184,8 +184,8 @@ internal static class ConfigMigration
         if (Presets.DefaultSectionLast(tail) != tail) return false;
 
         // Configs already versioned, and text that is no config, are left as they are.
-        string old1 = "FotGWheelConfig = {\n  config_version = 1,\n}\n";
-        if (Migrate(old1, new List<string>()) != old1 ||
+        string versioned = "FotGWheelConfig = {\n  config_version = 1,\n}\n";
+        if (Migrate(versioned, new List<string>()) != versioned ||
             Migrate("not a config", new List<string>()) != "not a config") return false;
         return true;
     }
