@@ -340,12 +340,12 @@ internal sealed class HotasMapFile
         if (map.Flight != null)
             foreach (var kv in map.Flight)
             {
-                HotasFlightAxis fa = kv.Value;
+                HotasFlightAxis axis = kv.Value;
                 // Flight is optional, but every entry must use a name from FlightNames, point at
                 // an existing device, and use an axis index of 0..255.
-                if (Array.IndexOf(FlightNames, kv.Key) < 0 || fa == null ||
-                    fa.DeviceIndex < 0 || fa.DeviceIndex >= map.Devices.Count || fa.Index < 0 || fa.Index > 255 ||
-                    fa.Shape == null || !fa.Shape.Valid()) return false;
+                if (Array.IndexOf(FlightNames, kv.Key) < 0 || axis == null ||
+                    axis.DeviceIndex < 0 || axis.DeviceIndex >= map.Devices.Count || axis.Index < 0 || axis.Index > 255 ||
+                    axis.Shape == null || !axis.Shape.Valid()) return false;
             }
         foreach (KeyValuePair<string, HotasMapBinding> pair in map.Controls)
             if (pair.Value != null && pair.Value.Shape != null && !pair.Value.Shape.Valid()) return false;
