@@ -98,7 +98,7 @@ internal static class Updater
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
         request.Timeout = timeoutMs;
         request.ReadWriteTimeout = timeoutMs;
-        request.UserAgent = "FlightControl/1.2.2";
+        request.UserAgent = "FlightControl/" + BuildInfo.Version;
         request.AllowAutoRedirect = true;
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
@@ -196,7 +196,7 @@ internal static class Updater
         object raw;
         // Only the list under this build's own version is used. A missing or non-list value gives
         // an empty array, and entries that Version cannot parse are dropped.
-        if (map == null || !map.TryGetValue("1.2.2", out raw) || !(raw is System.Collections.IEnumerable))
+        if (map == null || !map.TryGetValue(BuildInfo.Version, out raw) || !(raw is System.Collections.IEnumerable))
             return new string[0];
         return ((System.Collections.IEnumerable)raw).Cast<object>()
             .Select(Convert.ToString)
@@ -229,7 +229,7 @@ internal static class Updater
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             using (WebClient client = new WebClient())
             {
-                client.Headers[HttpRequestHeader.UserAgent] = "FlightControl/1.2.2";
+                client.Headers[HttpRequestHeader.UserAgent] = "FlightControl/" + BuildInfo.Version;
                 client.DownloadFile(uri, zip);
             }
         }
