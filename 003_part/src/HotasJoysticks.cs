@@ -111,9 +111,9 @@ sealed class HotasJoysticks : IHotasReader, IDisposable
                 {
                     // An ID claimed by one slot in this pass is not offered to later slots.
                     if (used.Contains(id)) continue;
-                    var b = new StringBuilder(64);
-                    GuidText(GuidFor(id), b, b.Capacity);
-                    if (!string.Equals(b.ToString(), map.Devices[i].Guid, StringComparison.OrdinalIgnoreCase)) continue;
+                    var guid = new StringBuilder(64);
+                    GuidText(GuidFor(id), guid, guid.Capacity);
+                    if (!string.Equals(guid.ToString(), map.Devices[i].Guid, StringComparison.OrdinalIgnoreCase)) continue;
                     IntPtr h = Open(id);
                     if (h == IntPtr.Zero) continue;
                     string serial = Marshal.PtrToStringAnsi(Serial(h));
