@@ -160,7 +160,7 @@ internal static class Updater
         };
         // An older, equal or unparseable version returns null before the URL, hash and size are
         // checked, so only a newer release has to pass them.
-        if (!IsNewer(info.Version, "1.2.2")) return null;
+        if (!IsNewer(info.Version, BuildInfo.Version)) return null;
 
         // A response that is not a trusted package is an error, not "up to date".
         if (!TrustedDownload(info.Url)) throw new InvalidDataException(
