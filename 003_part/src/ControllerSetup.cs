@@ -130,10 +130,10 @@ internal partial class ControllerSetup : Form {
         // Drift is the largest deflection of the four stick axes as a fraction of full scale. For
         // example, lx = -3277 with the other axes near zero gives 3277 / 32768 ≈ 0.100, shown as
         // 10.0%.
-        Pad p = s.pad; double c = new int[] { p.lx, p.ly, p.rx, p.ry }.Max(v => Math.Abs((double)v)) / 32768.0;
+        Pad p = s.pad; double deflection = new int[] { p.lx, p.ly, p.rx, p.ry }.Max(v => Math.Abs((double)v)) / 32768.0;
         // While sampling, drift only ever rises to the worst value seen. It is not reset here, so
         // the peak stays on screen after sampling ends.
-        if (calibrating) drift = Math.Max(drift, c);
+        if (calibrating) drift = Math.Max(drift, deflection);
         live.Text = (calibrating ? "SAMPLING / KEEP STICKS CENTERED" : "LIVE INPUT MONITOR") + "\r\nCENTER DRIFT  " + (drift * 100).ToString("F1") + "%";
     }
     /// <summary>
@@ -162,10 +162,10 @@ internal partial class ControllerSetup : Form {
     }
     private void Apply() {
         EnsureClosed();
-        ControllerSetup.HotasState hb = LoadHotasState();
+        ControllerSetup.HotasState hotasState = LoadHotasState();
         // The warning appears only when HOTAS bindings are active with at least one applied slot.
         // Cancel returns before any file is touched.
-        if (hb != null && hb.Active && hb.AppliedSlots != null && hb.AppliedSlots.Count > 0 && MessageBox.Show(this,
+        if (hotasState != null && hotasState.Active && hotasState.AppliedSlots != null && hotasState.AppliedSlots.Count > 0 && MessageBox.Show(this,
             "HOTAS game bindings are applied. Saving the gamepad here points the game's first joystick at the gamepad, so those HOTAS bindings stop working until you press Apply to pilot in the HOTAS tab." + Environment.NewLine + Environment.NewLine + "To go back to the gamepad cleanly, use Gamepad mode in the HOTAS tab. Continue anyway?",
             "HOTAS is applied", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
         // The controller must be connected now, not just selected.
@@ -190,7 +190,7 @@ internal partial class ControllerSetup : Form {
         ini = SetIni(ini,"Input","JoystickDeadZone",deadzone.Value.ToString()); ini = SetIni(ini,"Input","UseMouse",useMouse.Checked?"true":"false");
         // The Joystick value is a JSON object, for example {"guid":"...","id":0}, written as one
         // INI value.
-        string guid=json.Serialize(new Dictionary<string,object>{{"guid",device.Guid},{"id",device.Id}}); ini=SetIni(ini,"Input","Joystick",guid);
+        string joystick=json.Serialize(new Dictionary<string,object>{{"guid",device.Guid},{"id",device.Id}}); ini=SetIni(ini,"Input","Joystick",joystick);
         // LoadControllerSlot reads this XInputSlot line back when pilots are reloaded.
         ini = SetIni(ini,"FlightControl","XInputSlot",slot.SelectedIndex.ToString());
         // The backup is taken after every check has passed and before either file is written. The
