@@ -32,33 +32,33 @@ internal partial class ControllerSetup : Form
     void Restore()
     {
         EnsureClosed();
-        string p = PilotPath(), b = Path.Combine(prefs, "ControllerSetupBackups");
-        if (!Directory.Exists(b)) throw new Exception("No backups found.");
+        string pilot = PilotPath(), backups = Path.Combine(prefs, "ControllerSetupBackups");
+        if (!Directory.Exists(backups)) throw new Exception("No backups found.");
         string activeName = Path.GetFileName(this.SettingsPath());
         // Folder names are compared as strings, highest first. The timestamp format used below
         // sorts the same lexically and chronologically. A candidate needs the pilot file plus
         // either the active or the legacy settings file; the snapshots taken before a restore are
         // skipped, so a second restore applies the backup again instead of undoing the first.
-        string v = Directory.GetDirectories(b).Where(x=>!x.EndsWith("-before-restore")).OrderByDescending(x=>x)
-            .FirstOrDefault(x=>File.Exists(Path.Combine(x,Path.GetFileName(p))) && (File.Exists(Path.Combine(x,activeName)) || File.Exists(Path.Combine(x,"FotG_R_settings.ini"))));
-        if (v == null) throw new Exception("No backup for this pilot.");
+        string backup = Directory.GetDirectories(backups).Where(x=>!x.EndsWith("-before-restore")).OrderByDescending(x=>x)
+            .FirstOrDefault(x=>File.Exists(Path.Combine(x,Path.GetFileName(pilot))) && (File.Exists(Path.Combine(x,activeName)) || File.Exists(Path.Combine(x,"FotG_R_settings.ini"))));
+        if (backup == null) throw new Exception("No backup for this pilot.");
         // A legacy backup restores over the legacy settings file name; otherwise the
         // active settings file is restored.
-        string restoredName = File.Exists(Path.Combine(v, activeName)) ? activeName : "FotG_R_settings.ini";
+        string restoredName = File.Exists(Path.Combine(backup, activeName)) ? activeName : "FotG_R_settings.ini";
         string currentSettings = Path.Combine(prefs, "data", restoredName);
         // Snapshot whatever is there now first, so a restore never discards work.
-        string pre = Path.Combine(b, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-before-restore");
+        string pre = Path.Combine(backups, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-before-restore");
         Directory.CreateDirectory(pre);
         // File.Copy without overwrite throws if either current file is missing. That stops the
         // restore before any file is replaced.
-        File.Copy(p, Path.Combine(pre, Path.GetFileName(p)));
+        File.Copy(pilot, Path.Combine(pre, Path.GetFileName(pilot)));
         File.Copy(currentSettings, Path.Combine(pre, restoredName));
         // Atomic, like every other write in this tool: a read racing the game's own writer
         // must never see a truncated file.
-        Atomic(p, File.ReadAllText(Path.Combine(v, Path.GetFileName(p))));
-        Atomic(currentSettings, File.ReadAllText(Path.Combine(v, restoredName)));
+        Atomic(pilot, File.ReadAllText(Path.Combine(backup, Path.GetFileName(pilot))));
+        Atomic(currentSettings, File.ReadAllText(Path.Combine(backup, restoredName)));
         LoadPilot();
-        MessageBox.Show("Restored " + v, this.Text);
+        MessageBox.Show("Restored " + backup, this.Text);
     }
     [STAThread]
     static int Main(string[] args)
