@@ -257,14 +257,14 @@ internal partial class ControllerSetup : Form
     static bool HotasSelfTest()
     {
         // Directly exercises the native block replacement and duplicate checks.
-        var wheel = new HardwareDevice{Name="Stick",Guid=new string('A',32),Inputs=new List<HardwareInput>()};
-        for (int i=0;i<8;i++) wheel.Inputs.Add(new HardwareInput{Kind="Button",Index=i});
-        for (int i=0;i<4;i++) wheel.Inputs.Add(new HardwareInput{Kind="Axis",Index=i});
-        wheel.Inputs.Add(new HardwareInput{Kind="Hat",Index=0});
+        var stick = new HardwareDevice{Name="Stick",Guid=new string('A',32),Inputs=new List<HardwareInput>()};
+        for (int i=0;i<8;i++) stick.Inputs.Add(new HardwareInput{Kind="Button",Index=i});
+        for (int i=0;i<4;i++) stick.Inputs.Add(new HardwareInput{Kind="Axis",Index=i});
+        stick.Inputs.Add(new HardwareInput{Kind="Hat",Index=0});
         var pedals = new HardwareDevice{Name="Pedals",Guid=new string('B',32),Inputs=new List<HardwareInput>{new HardwareInput{Kind="Axis",Index=0},new HardwareInput{Kind="Axis",Index=1},new HardwareInput{Kind="Button",Index=0}}};
         var fire = new FlightAxisBinding{DeviceIndex=0,InputIndex=3};
         // Both fire buttons on input 3 make exactly one conflict.
-        var profile = new HardwareProfile{SchemaVersion=2,Backend="SDL3",Devices=new List<HardwareDevice>{wheel,pedals},FlightButtons=new Dictionary<string, FlightAxisBinding>{{"Fire primary",fire},{"Fire secondary",new FlightAxisBinding{DeviceIndex=0,InputIndex=3}}},FlightAxes=new Dictionary<string, FlightAxisBinding>()};
+        var profile = new HardwareProfile{SchemaVersion=2,Backend="SDL3",Devices=new List<HardwareDevice>{stick,pedals},FlightButtons=new Dictionary<string, FlightAxisBinding>{{"Fire primary",fire},{"Fire secondary",new FlightAxisBinding{DeviceIndex=0,InputIndex=3}}},FlightAxes=new Dictionary<string, FlightAxisBinding>()};
         if (HotasModel.Conflicts(profile).Count != 1) return false;
         profile.FlightButtons["Fire secondary"].InputIndex=4;
         if (HotasModel.Conflicts(profile).Count != 0) return false;
@@ -307,14 +307,14 @@ internal partial class ControllerSetup : Form
         if (GetIni(withoutPad, "Input", "Joystick1") != null || GetIni(withoutPad, "Other", "Joystick1") != "keep" ||
             GetIni(withoutPad, "Input", "Joystick") == null) return false;
         // A shared copy drops device serials and local image paths, and leaves the original alone.
-        wheel.Serial = "SN-1";
+        stick.Serial = "SN-1";
         profile.Layouts = new List<DeviceLayout>{new DeviceLayout{DeviceIndex=0,BackgroundImage=@"\\server\share\a.png",Widgets=new List<LayoutWidget>()}};
         var shared = ShareableCopy(profile);
         if (shared.Devices[0].Serial != null || shared.Layouts[0].BackgroundImage != null ||
-            wheel.Serial != "SN-1" || profile.Layouts[0].BackgroundImage == null) return false;
+            stick.Serial != "SN-1" || profile.Layouts[0].BackgroundImage == null) return false;
         // Virtual controls travel too.
         if (shared.Virtual["Dpad left"].Direction != 8) return false;
-        wheel.Serial = null; profile.Layouts = null;
+        stick.Serial = null; profile.Layouts = null;
         // A virtual button on a port a native action already uses is reported as an overlap.
         profile.Virtual["B"] = new FlightAxisBinding{DeviceIndex=0,InputIndex=3,Kind="Button"};
         if (HotasModel.Overlaps(profile).Count != 1) return false;
