@@ -102,7 +102,7 @@ internal partial class ControllerSetup : Form
     /// <summary>
     /// Maps 4, 1 and 8 to 0, 1 and 2. Every other value, including 0, maps to 3.
     /// </summary>
-    static int NativeHatCode(int direction) { switch (direction) { case 4: return 0; case 1: return 1; case 8: return 2; default: return 3; } }
+    static int NativeHatCode(int direction) { switch (direction) { case HotasModel.HatDown: return 0; case HotasModel.HatUp: return 1; case HotasModel.HatLeft: return 2; default: return 3; } }
 
     // Replaces everything this tool wrote into a pilot's control table with exactly what
     // the profile says now. Pure — no file or UI access — so the self-test drives it directly.

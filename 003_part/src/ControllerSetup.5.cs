@@ -409,8 +409,8 @@ internal partial class ControllerSetup : Form {
                 else {
                     binding.Kind = "Hat"; binding.Direction = candidate.Direction;
                     // A refused hat is not stored. Listening restarts below.
-                    if (candidate.Index != 0 || (candidate.Direction != 1 && candidate.Direction != 2
-                        && candidate.Direction != 4 && candidate.Direction != 8))
+                    if (candidate.Index != 0 || (candidate.Direction != HotasModel.HatUp && candidate.Direction != HotasModel.HatRight
+                        && candidate.Direction != HotasModel.HatDown && candidate.Direction != HotasModel.HatLeft))
                         refused = "FotG binds only the first hat's four directions to game actions. "
                             + "Use another control, or give this hat a Flight Control job.";
                 }
