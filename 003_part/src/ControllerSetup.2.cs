@@ -264,7 +264,7 @@ internal partial class ControllerSetup : Form
         var pedals = new HardwareDevice{Name="Pedals",Guid=new string('B',32),Inputs=new List<HardwareInput>{new HardwareInput{Kind="Axis",Index=0},new HardwareInput{Kind="Axis",Index=1},new HardwareInput{Kind="Button",Index=0}}};
         var fire = new FlightAxisBinding{DeviceIndex=0,InputIndex=3};
         // Both fire buttons on input 3 make exactly one conflict.
-        var profile = new HardwareProfile{SchemaVersion=2,Backend="SDL3",Devices=new List<HardwareDevice>{stick,pedals},FlightButtons=new Dictionary<string, FlightAxisBinding>{{"Fire primary",fire},{"Fire secondary",new FlightAxisBinding{DeviceIndex=0,InputIndex=3}}},FlightAxes=new Dictionary<string, FlightAxisBinding>()};
+        var profile = new HardwareProfile{SchemaVersion=HardwareInspector.CurrentSchema,Backend="SDL3",Devices=new List<HardwareDevice>{stick,pedals},FlightButtons=new Dictionary<string, FlightAxisBinding>{{"Fire primary",fire},{"Fire secondary",new FlightAxisBinding{DeviceIndex=0,InputIndex=3}}},FlightAxes=new Dictionary<string, FlightAxisBinding>()};
         if (HotasModel.Conflicts(profile).Count != 1) return false;
         profile.FlightButtons["Fire secondary"].InputIndex=4;
         if (HotasModel.Conflicts(profile).Count != 0) return false;

@@ -165,7 +165,7 @@ internal partial class ControllerSetup : Form
             if (hotasSession != null)
             {
                 if (hotasProfile == null)
-                    hotasProfile = new HardwareProfile { SchemaVersion = 2, Backend = "SDL3", Devices = new List<HardwareDevice>() };
+                    hotasProfile = new HardwareProfile { SchemaVersion = HardwareInspector.CurrentSchema, Backend = "SDL3", Devices = new List<HardwareDevice>() };
                 MatchHotasDevices();
                 // The unmatched list is copied first because hotasMatches changes inside the loop.
                 // Each added Inventory is the live object itself, so the rematch pairs it by
@@ -254,7 +254,7 @@ internal partial class ControllerSetup : Form
         try
         {
             // Every save stamps schema version 2, whatever was read in.
-            hotasProfile.SchemaVersion = 2;
+            hotasProfile.SchemaVersion = HardwareInspector.CurrentSchema;
             Directory.CreateDirectory(Path.GetDirectoryName(HotasProfilePath()));
             File.WriteAllText(HotasProfilePath(), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(hotasProfile));
         }
@@ -308,7 +308,7 @@ internal partial class ControllerSetup : Form
     {
         if (hotasProfile == null) throw new InvalidOperationException("Scan your controllers first.");
         HardwareInspector.Validate(hotasProfile);
-        hotasProfile.SchemaVersion = 2;
+        hotasProfile.SchemaVersion = HardwareInspector.CurrentSchema;
         var shared = ShareableCopy(hotasProfile);
         shared.Format = ProfileFormat;
         // UTF-8 is written without a byte-order mark.

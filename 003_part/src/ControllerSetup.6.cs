@@ -38,7 +38,7 @@ internal partial class ControllerSetup : Form {
             new HotasDemoDevice {
             Inventory = pedals, Source = delegate (HardwareInput i) { return DemoValue(1, i); } } });
         hotasProfile = new HardwareProfile {
-            SchemaVersion = 2, Backend = "SDL3", Devices = new List<HardwareDevice> { stick, pedals },
+            SchemaVersion = HardwareInspector.CurrentSchema, Backend = "SDL3", Devices = new List<HardwareDevice> { stick, pedals },
             FlightAxes = new Dictionary<string, FlightAxisBinding> { { "Pitch", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 1, Invert = true } }, { "Roll", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0 } }, { "Yaw", new FlightAxisBinding { DeviceIndex = 1, InputIndex = 0 } }, { "Absolute throttle", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 3 } } },
             FlightButtons = new Dictionary<string, FlightAxisBinding> { { "Fire primary", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Button" } }, { "Fire secondary", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 1, Kind = "Button" } }, { "Target next ship", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 2, Kind = "Button" } }, { "Afterburner", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 1 } } },
             Virtual = new Dictionary<string, FlightAxisBinding> { { "A", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 4, Kind = "Button" } }, { "Dpad right", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 2 } }, { "Right trigger", new FlightAxisBinding { DeviceIndex = 1, InputIndex = 1, Kind = "Axis" } }, { "Wheel select", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 6, Kind = "Button" } }, { "Wheel cancel", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 7, Kind = "Button" } }, { "Wheel step clockwise", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 8, Kind = "Button" } }, { "Wheel step counter-clockwise", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 9, Kind = "Button" } } } };
@@ -476,7 +476,7 @@ internal partial class ControllerSetup : Form {
 
             // An actions-only profile writes the map but must not touch the pilot or joystick.
             var actionsOnly = new HardwareProfile {
-                SchemaVersion = 2, Backend = "SDL3", Devices = form.hotasProfile.Devices,
+                SchemaVersion = HardwareInspector.CurrentSchema, Backend = "SDL3", Devices = form.hotasProfile.Devices,
                 Virtual = new Dictionary<string, FlightAxisBinding> {
                     { "A", new FlightAxisBinding { DeviceIndex = 0, InputIndex = 4, Kind = "Button" } } } };
             // This profile shares the live Devices list and has no flight axes or buttons, only
