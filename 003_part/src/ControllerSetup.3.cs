@@ -64,11 +64,11 @@ internal partial class ControllerSetup : Form {
         string pilot = PilotPath(), settings = SettingsPath(), table = ControlTablePath(GameInstall.MyModCore(root.Text)), map = Path.Combine(prefs, "data", "players", HotasMapFile.FileName), state = HotasStatePath();
         if (!File.Exists(settings) || !File.Exists(table)) throw new InvalidOperationException("Install Flight Control for FotG 2 first.");
         var hotasState = LoadHotasState();
-        string tableText0 = File.ReadAllText(table);
+        string tableText = File.ReadAllText(table);
         // Any one trace of HOTAS (table block, map file or active state) is enough to proceed.
-        if (!tableText0.Contains(HotasStart) && !File.Exists(map) && (hotasState == null || !hotasState.Active)) throw new InvalidOperationException("HOTAS is not applied, so there is nothing to switch back.");
+        if (!tableText.Contains(HotasStart) && !File.Exists(map) && (hotasState == null || !hotasState.Active)) throw new InvalidOperationException("HOTAS is not applied, so there is nothing to switch back.");
         var doc = Read(pilot); if (Convert.ToInt32(doc["version"]) != 4) throw new InvalidOperationException("This needs an FSO version 4 pilot.");
-        string cleaned = RemoveHotasBlock(tableText0);
+        string cleaned = RemoveHotasBlock(tableText);
         // Fallback order is the recorded preset, then "FotG Classic Native" if the table defines
         // it, then "default".
         string returnPreset = hotasState != null && !string.IsNullOrEmpty(hotasState.PreviousPreset) ? hotasState.PreviousPreset : (PresetSection(cleaned, "FotG Classic Native") != null ? "FotG Classic Native" : "default");
@@ -227,11 +227,11 @@ internal partial class ControllerSetup : Form {
         }
         string hotasTable = HotasTable(baseTable, profile, slotByDevice);
         if (bindJoystick) Section(Section(doc, "sections"), "controls")["preset"] = "default";
-        string pilotBytes = json.Serialize(doc);
+        string pilotJson = json.Serialize(doc);
         string stateFile = HotasStatePath();
-        string stateBytes = json.Serialize(edit);
+        string stateJson = json.Serialize(edit);
         string map = Path.Combine(prefs, "data", "players", HotasMapFile.FileName);
-        string mapBytes = HotasMapJson(profile);
+        string mapJson = HotasMapJson(profile);
         var dropped = HotasDroppedActions(File.ReadAllText(table), profile);
         string warning = dropped.Count == 0 ? "" : "\r\n\r\nThis replaces the installed HOTAS bindings. These are installed but not in this profile, and will be removed:\r\n" + string.Join(", ", dropped.ToArray());
         string summary = (precision ? buttonBindings.Count : assigned.Count + buttonBindings.Count) + " game binding(s) on " + deviceOrder.Length + " joystick device(s), " + virtualBindings.Count + " Flight Control binding(s)" + (precision ? ", and " + assigned.Count + " flight axes processed by Flight Control (precision)" : "");
@@ -242,13 +242,13 @@ internal partial class ControllerSetup : Form {
         // makes name order match time order.
         string backup = Path.Combine(prefs, "ControllerSetupBackups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-hotas");
         Directory.CreateDirectory(backup);
-        var files = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(table, hotasTable), new KeyValuePair<string, string>(settings, settingsText), new KeyValuePair<string, string>(pilot, pilotBytes) };
+        var files = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(table, hotasTable), new KeyValuePair<string, string>(settings, settingsText), new KeyValuePair<string, string>(pilot, pilotJson) };
         // A null value means delete, so the map is listed only when there is a new one or an old
         // one to remove.
-        if (mapBytes != null || File.Exists(map)) files.Add(new KeyValuePair<string, string>(map, mapBytes));
+        if (mapJson != null || File.Exists(map)) files.Add(new KeyValuePair<string, string>(map, mapJson));
         // The state file is written last, so it is updated only after the table, settings and
         // pilot were written.
-        files.Add(new KeyValuePair<string, string>(stateFile, stateBytes));
+        files.Add(new KeyValuePair<string, string>(stateFile, stateJson));
         foreach (var file in files) if (File.Exists(file.Key)) File.Copy(file.Key, Path.Combine(backup, Path.GetFileName(file.Key)));
         var edited = new List<string>();
         try { foreach (var file in files) { if (file.Value == null) File.Delete(file.Key); else Atomic(file.Key, file.Value); edited.Add(file.Key); } }
