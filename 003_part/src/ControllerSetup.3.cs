@@ -193,14 +193,14 @@ internal partial class ControllerSetup : Form {
         string baseTable = File.ReadAllText(table);
         // Precision selects the default preset even when no device takes a slot.
         bool bindJoystick = deviceOrder.Length > 0 || precision;
-        ControllerSetup.HotasState state = LoadHotasState();
-        ControllerSetup.HotasState edit;
+        HotasState state = LoadHotasState();
+        HotasState edit;
         // Resuming keeps the PreviousPreset and PreviousJoystick recorded by the first apply, so a
         // re-apply never records HOTAS values as the gamepad state to return to.
         bool resumable = state != null && state.Active && baseTable.Contains(HotasStart);
         if (resumable) edit = state;
         else {
-            edit = new ControllerSetup.HotasState();
+            edit = new HotasState();
             edit.Active = true;
             // When the HOTAS block is present but no active state exists, nothing is recorded, and
             // the return to gamepad falls back to its default preset choice.

@@ -318,7 +318,7 @@ internal partial class ControllerSetup : Form {
             // deflected in the render.
             form.demoValues["0:Axis1"] = -14000;
             form.demoValues["0:Axis3"] = -9000;
-            using (var dlg = new ControllerSetup.AxisDialog(form)) {
+            using (var dlg = new AxisDialog(form)) {
                 dlg.StartPosition = FormStartPosition.Manual; dlg.Location = new Point(-2000, -2000);
                 dlg.Show();
                 dlg.axes.SelectedItem = lever ? "Absolute throttle" : "Pitch";

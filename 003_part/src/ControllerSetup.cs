@@ -162,7 +162,7 @@ internal partial class ControllerSetup : Form {
     }
     private void Apply() {
         EnsureClosed();
-        ControllerSetup.HotasState hotasState = LoadHotasState();
+        HotasState hotasState = LoadHotasState();
         // The warning appears only when HOTAS bindings are active with at least one applied slot.
         // Cancel returns before any file is touched.
         if (hotasState != null && hotasState.Active && hotasState.AppliedSlots != null && hotasState.AppliedSlots.Count > 0 && MessageBox.Show(this,
