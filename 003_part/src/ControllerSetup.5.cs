@@ -345,14 +345,13 @@ internal partial class ControllerSetup : Form {
             }
         }
         hotasCapture.Settle();
-        CaptureCandidate candidate = hotasCapture.Best();
+        CaptureCandidate best = hotasCapture.Best();
         // The key joins device, kind, index and direction, for example "1:Button3:0". An ambiguous
         // read gets a trailing "?".
-        string key = candidate == null ? null : candidate.Device + ":" + candidate.Kind + candidate.Index + ":" + candidate.Direction + (candidate.Ambiguous ? "?" : "");
-        CaptureCandidate best = candidate;
+        string key = best == null ? null : best.Device + ":" + best.Kind + best.Index + ":" + best.Direction + (best.Ambiguous ? "?" : "");
         // A control counts as settled only when the same key repeats on consecutive ticks. An
         // empty or ambiguous tick starts the count over.
-        if (candidate == null || candidate.Ambiguous) { hotasStableKey = null; hotasStable = 0; }
+        if (best == null || best.Ambiguous) { hotasStableKey = null; hotasStable = 0; }
         else if (key == hotasStableKey) hotasStable++;
         else { hotasStableKey = key; hotasStable = 1; }
 
