@@ -153,7 +153,7 @@ internal partial class ControllerSetup : Form {
         if (hotasProfile != null) for (int i = 0; i < hotasProfile.Devices.Count; i++) {
             // A C# for-loop variable is shared by all iterations, so each chip's lambdas need
             // their own copy of the index.
-            int index = i; HardwareDevice device = hotasProfile.Devices[i];
+            int index = i;
             Button chip = ActionButton(DeviceChipText(i), () => {
                 hotasView = index; BuildHotasDeviceBar(); ShowHotasDevice();
             });
