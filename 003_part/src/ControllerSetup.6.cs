@@ -114,10 +114,10 @@ internal partial class ControllerSetup : Form {
             // register; the axis step below allows 30.
             form.ToggleListening(); settle(12);
             form.demoValues["0:Button7"] = 1; settle(14);
-            FlightAxisBinding sb;
+            FlightAxisBinding buttonBinding;
             if (form.hotasListening != null
-                || !profile.FlightButtons.TryGetValue("Cycle primary weapon", out sb)
-                || sb.DeviceIndex != 0 || sb.InputIndex != 7 || sb.Kind != "Button")
+                || !profile.FlightButtons.TryGetValue("Cycle primary weapon", out buttonBinding)
+                || buttonBinding.DeviceIndex != 0 || buttonBinding.InputIndex != 7 || buttonBinding.Kind != "Button")
                 return "FAIL: button not assigned (" + form.hotasGuide.Text + ")";
             // Each input is released after its step so it is not still held when the next row
             // starts listening.
@@ -127,8 +127,8 @@ internal partial class ControllerSetup : Form {
             if (!select("Relative throttle")) return "FAIL: axis row missing";
             form.ToggleListening(); settle(12);
             form.demoValues["1:Axis2"] = 26000; settle(30);
-            FlightAxisBinding sa;
-            if (!profile.FlightAxes.TryGetValue("Relative throttle", out sa) || sa.DeviceIndex != 1 || sa.InputIndex != 2)
+            FlightAxisBinding axisBinding;
+            if (!profile.FlightAxes.TryGetValue("Relative throttle", out axisBinding) || axisBinding.DeviceIndex != 1 || axisBinding.InputIndex != 2)
                 return "FAIL: axis not assigned (" + form.hotasGuide.Text + ")";
             form.demoValues["1:Axis2"] = 0;
 
@@ -142,8 +142,8 @@ internal partial class ControllerSetup : Form {
             // before the arrow is pressed.
             form.demoValues["0:Hat0"] = 0; settle(12);
             form.demoValues["0:Hat0"] = 4; settle(14);
-            FlightAxisBinding sh;
-            if (!profile.FlightButtons.TryGetValue("Cycle primary backward", out sh) || sh.Kind != "Hat" || sh.Direction != 4)
+            FlightAxisBinding hatBinding;
+            if (!profile.FlightButtons.TryGetValue("Cycle primary backward", out hatBinding) || hatBinding.Kind != "Hat" || hatBinding.Direction != 4)
                 return "FAIL: hat not assigned (" + form.hotasGuide.Text + ")";
             form.demoValues["0:Hat0"] = 0;
 
@@ -151,8 +151,8 @@ internal partial class ControllerSetup : Form {
             if (!select("Left trigger")) return "FAIL: virtual row missing";
             form.ToggleListening(); settle(12);
             form.demoValues["0:Button8"] = 1; settle(14);
-            FlightAxisBinding sv;
-            if (!profile.Virtual.TryGetValue("Left trigger", out sv) || sv.Kind != "Button" || sv.InputIndex != 8)
+            FlightAxisBinding virtualBinding;
+            if (!profile.Virtual.TryGetValue("Left trigger", out virtualBinding) || virtualBinding.Kind != "Button" || virtualBinding.InputIndex != 8)
                 return "FAIL: virtual not assigned (" + form.hotasGuide.Text + ")";
             form.demoValues["0:Button8"] = 0;
 
