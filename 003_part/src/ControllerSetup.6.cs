@@ -206,8 +206,8 @@ internal partial class ControllerSetup : Form {
             HardwareInspector.Validate(profile);
 
             // SelfCheck returns null when the axis dialog passes, otherwise the failure text.
-            string dialog = AxisDialog.SelfCheck(form);
-            if (dialog != null) return dialog;
+            string axisFailure = AxisDialog.SelfCheck(form);
+            if (axisFailure != null) return axisFailure;
             // Simple puts the HOTAS tab away entirely; Advanced brings it back.
             form.modeSimple.PerformClick();
             if (form.hotasTab.Enabled || form.hotasPage.Visible || form.advancedMode.Checked)
