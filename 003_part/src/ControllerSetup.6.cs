@@ -377,7 +377,7 @@ internal partial class ControllerSetup : Form {
             // When the real install has no gamepad preset, a minimal section is appended, and
             // PresetSection is asked again because the test cannot go on unless it finds what was
             // written.
-            original = original.TrimEnd(new char[0]) + "\r\n\r\n#ControlConfigOverride\r\n$Name: FotG Classic Native\r\n#End\r\n";
+            original = original.TrimEnd() + "\r\n\r\n#ControlConfigOverride\r\n$Name: FotG Classic Native\r\n#End\r\n";
             if (PresetSection(original, "FotG Classic Native") == null) return "FAIL: could not set up the gamepad preset for the test";
         }
 
@@ -399,7 +399,7 @@ internal partial class ControllerSetup : Form {
         string sample = Path.Combine(realGame, "kn_portable", "HardLightProductions", "FreeSpaceOpen", "data", "players", "Wingman.json");
         var profile = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(sample));
         ((Dictionary<string, object>)((Dictionary<string, object>)profile["sections"])["controls"])["preset"] = "FotG Classic Native";
-        File.WriteAllText(pilotPath, serializer.Serialize((object)profile));
+        File.WriteAllText(pilotPath, serializer.Serialize(profile));
         Func<string> controls = delegate {
             var p = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(pilotPath));
             return Convert.ToString(((Dictionary<string, object>)((Dictionary<string, object>)p["sections"])["controls"])["preset"]);
