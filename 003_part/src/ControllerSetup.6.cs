@@ -507,11 +507,11 @@ internal partial class ControllerSetup : Form {
             };
             string block = blockAxisBinds();
             // The game's own pitch axis must be CLEARED, not left pointing at the joystick.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(block, "\\$Bind: JOY_PITCH_AXIS\\s+\\$Primary:\\s+\\$Controller: CID_NONE"))
+            if (!Regex.IsMatch(block, "\\$Bind: JOY_PITCH_AXIS\\s+\\$Primary:\\s+\\$Controller: CID_NONE"))
                 return "FAIL: precision did not clear the game's pitch axis";
             // The native axis' PROPERTIES must go too, or the game still treats the (now
             // empty) slot as an axis.
-            if (System.Text.RegularExpressions.Regex.IsMatch(block, "^\\s*\\$Flags: AXIS\\s*(,|$)", System.Text.RegularExpressions.RegexOptions.Multiline))
+            if (Regex.IsMatch(block, "^\\s*\\$Flags: AXIS\\s*(,|$)", RegexOptions.Multiline))
                 return "FAIL: precision left a native axis binding";
             // Precision routes the flight axes through the map.
             var mapped = serializer.Deserialize<HotasMapFile>(File.ReadAllText(map));
