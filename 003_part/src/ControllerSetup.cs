@@ -130,7 +130,7 @@ internal partial class ControllerSetup : Form {
         // Drift is the largest deflection of the four stick axes as a fraction of full scale. For
         // example, lx = -3277 with the other axes near zero gives 3277 / 32768 ≈ 0.100, shown as
         // 10.0%.
-        Pad p = s.pad; double deflection = new int[] { p.lx, p.ly, p.rx, p.ry }.Max(v => Math.Abs((double)v)) / 32768.0;
+        Pad p = s.pad; double deflection = new int[] { p.lx, p.ly, p.rx, p.ry }.Max(v => Math.Abs(v)) / 32768.0;
         // While sampling, drift only ever rises to the worst value seen. It is not reset here, so
         // the peak stays on screen after sampling ends.
         if (calibrating) drift = Math.Max(drift, deflection);
