@@ -14,7 +14,7 @@ internal partial class ControllerSetup : Form {
 		// The dialog edits a copy. layoutOrders changes only on "Use layout", so Cancel or closing
 		// the window discards the edits.
 		int[][] draft = CopyLayouts(layoutOrders);
-		Form dialog = new Form { Text = "Advanced wheel layouts", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.Sizable, MinimumSize = new Size(ListenLimit, 450), ClientSize = new Size(690, 530), BackColor = Night, ForeColor = Ink, Font = new Font("Consolas", 10) };
+		Form dialog = new Form { Text = "Advanced wheel layouts", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.Sizable, MinimumSize = new Size(500, 450), ClientSize = new Size(690, 530), BackColor = Night, ForeColor = Ink, Font = new Font("Consolas", 10) };
 		try {
 			TableLayoutPanel root = Grid(1, 3);
 			root.Padding = new Padding(14);
