@@ -103,10 +103,10 @@ partial class ControllerSetup : Form
                      for (int i = 0; i < wheel.Length && i < vbuttons; i++) profile.Virtual[wheel[i]] = new FlightAxisBinding { DeviceIndex = vdev, InputIndex = (10 + i) < vbuttons ? 10 + i : i, Kind = "Button" };
                      if (device0.Inputs.Any(i => i.Kind == "Hat"))
                      {
-                         profile.Virtual["Dpad up"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 1 };
-                         profile.Virtual["Dpad down"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 4 };
-                         profile.Virtual["Dpad left"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 8 };
-                         profile.Virtual["Dpad right"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = 2 };
+                         profile.Virtual["Dpad up"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = HotasModel.HatUp };
+                         profile.Virtual["Dpad down"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = HotasModel.HatDown };
+                         profile.Virtual["Dpad left"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = HotasModel.HatLeft };
+                         profile.Virtual["Dpad right"] = new FlightAxisBinding { DeviceIndex = 0, InputIndex = 0, Kind = "Hat", Direction = HotasModel.HatRight };
                      }
                      HardwareInspector.Validate(profile);
                      report.AppendLine("assigned " + (profile.FlightAxes.Count + profile.FlightButtons.Count + profile.Virtual.Count) + " actions; conflicts=" + HotasModel.Conflicts(profile).Count + " overlaps=" + HotasModel.Overlaps(profile).Count);
