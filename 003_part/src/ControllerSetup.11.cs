@@ -278,7 +278,7 @@ internal partial class ControllerSetup : Form {
 		return block.Success ? block.Value : null;
 	}
 
-	private static string WithCustomPreset(string table, string[] axes, bool[] invert, Dictionary<string, string> stick = null, string presetName = "FotG Custom") {
+	private static string WithCustomPreset(string table, string[] axes, bool[] invert, Dictionary<string, string> stick = null, string presetName = CustomPresetName) {
 		// "FotG Classic Native" is preferred as the template, and "default" is the fallback. The
 		// copy keeps every non-axis bind of its source.
 		string presetSource = PresetSection(table, "FotG Classic Native") ?? PresetSection(table, "default");
@@ -328,7 +328,7 @@ internal partial class ControllerSetup : Form {
 		return Path.Combine(modFolder, "data", "tables", "Controlconfigdefaults.tbl");
 	}
 	
-	private static void WriteCustomPreset(string modFolder, string[] axes, bool[] invert, string presetName = "FotG Custom") {
+	private static void WriteCustomPreset(string modFolder, string[] axes, bool[] invert, string presetName = CustomPresetName) {
 		string file = ControlTablePath(modFolder);
 		if (!File.Exists(file)) throw new Exception("The wheel's control table was not found. Run Install / Repair in Setup first.");
 		string table = WithCustomPreset(File.ReadAllText(file), axes, invert, StickAxes(modFolder), presetName);
