@@ -308,8 +308,8 @@ internal partial class ControllerSetup : Form {
 			: Regex.Replace(table.Replace(defaultSection, ""), @"(\r?\n){3,}", "\r\n\r\n").Trim() + "\r\n\r\n" + defaultSection.TrimEnd() + "\r\n";
 	}
 	
-	private static string[] customAxesOrDefault(string[] axes) { return axes == null || axes.Length != 4 ? DefaultCustomAxes : axes; }
-	private static bool[] invertOrDefault(bool[] invert) { return invert == null || invert.Length != 4 ? new bool[4] : invert; }
+	private static string[] CustomAxesOrDefault(string[] axes) { return axes == null || axes.Length != 4 ? DefaultCustomAxes : axes; }
+	private static bool[] InvertOrDefault(bool[] invert) { return invert == null || invert.Length != 4 ? new bool[4] : invert; }
 	/// <summary>
 	/// An out-of-range index maps to "classic", and an unknown name maps to index 0.
 	/// </summary>

@@ -48,7 +48,7 @@ internal partial class ControllerSetup : Form {
 		text.Append(RenderTapBindings(tapBindings)).Append("\r\n");
 		// A missing or unknown hold action is written as "none".
 		text.Append("  hold_bindings = { ").Append(string.Join(", ", HoldButtons.Select((button, i) => button + "=\"" + (holdBindings != null && i < holdBindings.Length && IsHoldAction(holdBindings[i]) ? holdBindings[i] : "none") + "\"").ToArray())).Append(" },\r\n");
-		text.Append(RenderCustomAxes(customAxesOrDefault(customAxes), invertOrDefault(customInvert))).Append("\r\n");
+		text.Append(RenderCustomAxes(CustomAxesOrDefault(customAxes), InvertOrDefault(customInvert))).Append("\r\n");
 		text.Append("  layouts = {\r\n");
 		for (int p = 0; p < LayoutNames.Length; p++) text.Append("    ").Append(LayoutNames[p]).Append(" = { ").Append(string.Join(", ", layouts[p].Select(n => n.ToString()).ToArray())).Append(" },\r\n");
 		text.Append("  },\r\n  macros = {\r\n");
