@@ -46,9 +46,9 @@ internal partial class ControllerSetup : Form
                 var hold = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Surface, ForeColor = Ink, MaxDropDownItems = 20 };
                 // Held actions are excluded, so a long press cannot itself be a hold action.
                 foreach (var action in ButtonActions.Where(a => !a.Held)) hold.Items.Add(action);
-                var items = hold.Items.Cast<ButtonAction>().ToList(); int no = items.FindIndex(a => a.Id == "none");
+                var items = hold.Items.Cast<ButtonAction>().ToList(); int noneIndex = items.FindIndex(a => a.Id == "none");
                 // If "none" is not offered, the first item is selected.
-                hold.SelectedIndex = no < 0 ? 0 : no;
+                hold.SelectedIndex = noneIndex < 0 ? 0 : noneIndex;
                 // Only rows with a long-press combo re-run refresh when their quick action
                 // changes.
                 holds[i] = hold; layout.Controls.Add(hold, 2, i + 2); combo.SelectedIndexChanged += editor.OnTapChanged;
@@ -155,10 +155,10 @@ internal partial class ControllerSetup : Form
     {
         try
         {
-            int o = Array.IndexOf(args, "--game");
+            int at = Array.IndexOf(args, "--game");
             // A value must follow --game. A trailing --game is a usage error.
-            if (o < 0 || o + 1 >= args.Length) throw new Exception("Usage: ControllerSetup.exe --apply-custom-axes --game <game-root>");
-            string wheel = Path.Combine(Path.GetFullPath(args[o + 1]), "GamepadMods", WheelFolderName);
+            if (at < 0 || at + 1 >= args.Length) throw new Exception("Usage: ControllerSetup.exe --apply-custom-axes --game <game-root>");
+            string wheel = Path.Combine(Path.GetFullPath(args[at + 1]), "GamepadMods", WheelFolderName);
             string config = Path.Combine(new[] { wheel, "data", "tables", "lua", MacroConfigName });
             // Missing config, or axes that are not "custom", leave nothing to apply. This counts
             // as success (exit 0), not an error.
@@ -213,8 +213,8 @@ internal partial class ControllerSetup : Form
         string validBlock = CustomAxisBinds(DefaultCustomAxes, new[] { false, false, false, false }, validSources);
         if (!Regex.IsMatch(validBlock, @"JOY_HEADING_AXIS\s+\$Primary:\s+\$Controller: CID_JOY0\s+\$Flags: AXIS, RELATIVE\s+\$Input: RX_AXIS") ||
             !Regex.IsMatch(validBlock, @"JOY_PITCH_AXIS\s+\$Primary:\s+\$Controller: CID_JOY0\s+\$Flags: AXIS, RELATIVE\s+\$Input: RY_AXIS")) return false;
-        string nh = CustomAxisBinds(DefaultCustomAxes, new[] { false, false, false, false }, null);
-        if (!nh.Contains("JOY_REL_THROTTLE_AXIS\r\n        $Primary:\r\n            $Controller: CID_JOY0\r\n            $Flags: AXIS, RELATIVE, INVERTED\r\n            $Input: Y_AXIS")) return false;
+        string noMapBlock = CustomAxisBinds(DefaultCustomAxes, new[] { false, false, false, false }, null);
+        if (!noMapBlock.Contains("JOY_REL_THROTTLE_AXIS\r\n        $Primary:\r\n            $Controller: CID_JOY0\r\n            $Flags: AXIS, RELATIVE, INVERTED\r\n            $Input: Y_AXIS")) return false;
         // A corrupt tap ID reverts to its default; other entries survive.
         string[] restored = new string[8]; ParseTapBindings("  tap_bindings = { A=\"countermeasure\", Y=\"bogus\" },", restored);
         if (restored[0] != "countermeasure" || restored[3] != "third_gun" || restored[1] != DefaultTapActions[1]) return false;
