@@ -268,7 +268,7 @@ internal partial class ControllerSetup : Form
                     Updater.ShowInExplorer(setupExe);
                     Application.Exit();
                 };
-                BeginInvoke((Action)closeForSetup); return;
+                BeginInvoke(closeForSetup); return;
             }
             catch (Exception ex) { Action fail = () => { Enabled = true; MessageBox.Show(this, ex.Message, title); }; try { BeginInvoke(fail); } catch (InvalidOperationException) { } return; }
         });
