@@ -127,11 +127,11 @@ partial class ControllerSetup : Form
                      // "accepted", otherwise as the exception message.
                      if (sameIdentity.Count > 0) // applying with real bindings: only against identical devices
                      {
-                         string error = null;
-                         try { setup.ApplyHotasProfile(); error = "accepted"; }
-                         catch (Exception ex) { error = ex.Message; }
+                         string outcome = null;
+                         try { setup.ApplyHotasProfile(); outcome = "accepted"; }
+                         catch (Exception ex) { outcome = ex.Message; }
                          // Line breaks are flattened to keep the result on one report line.
-                         report.AppendLine("apply with game bindings on identical devices: " + error.Replace("\r\n", " "));
+                         report.AppendLine("apply with game bindings on identical devices: " + outcome.Replace("\r\n", " "));
                      }
                      // Page through every view, as the user does, and keep a picture of it.
                      for (int view = 0; view < profile.Devices.Count; view++)
