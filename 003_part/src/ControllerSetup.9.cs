@@ -31,7 +31,6 @@ partial class ControllerSetup : Form
                  var root = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
                  if (Convert.ToString(root["kind"]) != "hotas_hardware_capability_profile") { report.AppendLine("not a capability profile"); continue; }
                  var devices = new List<HardwareDevice>();
-                 var deviceNames = new List<string>();
                  // Each array element must deserialize to a dictionary, or the typed foreach
                  // throws InvalidCastException.
                  foreach (Dictionary<string, object> capDevice in (System.Collections.IEnumerable)root["devices"])
@@ -48,7 +47,6 @@ partial class ControllerSetup : Form
                      for (int i = 0; i < hats; i++) device.Inputs.Add(new HardwareInput { Kind = "Hat", Index = i });
                      devices.Add(device);
                      report.AppendLine("device: " + name + " [" + capDevice["usb_vid"] + ":" + capDevice["usb_pid"] + "] guid " + device.Guid + ": " + axes + " axes, " + buttonCount + " buttons, " + hats + " hat(s)");
-                     deviceNames.Add(name);
                  }
                  // Names are compared case-insensitively, and the report lists the lowercased
                  // name.
@@ -63,8 +61,7 @@ partial class ControllerSetup : Form
                      setup.ShowInTaskbar = false;
                      setup.Show();
                      setup.hotasTimer.Stop();
-                    var sessionDevices = devices.Select(CreateCopiedDemoDevice).ToList();
-                    setup.hotasSession = new HardwareSession(sessionDevices);
+                    setup.hotasSession = new HardwareSession(devices.Select(CreateCopiedDemoDevice).ToList());
                     setup.prefs = null;
                      var watch = System.Diagnostics.Stopwatch.StartNew();
                      // Cleared so the timed call below is a first scan that starts with no
