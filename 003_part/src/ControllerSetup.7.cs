@@ -154,22 +154,22 @@ internal partial class ControllerSetup : Form
             if (stripped.Layouts != null) foreach (DeviceLayout l in stripped.Layouts) if (l.BackgroundImage != null) return "FAIL: a picture path survived loading";
             // - the good one does take
             b.LoadSharedHotasProfile(shared);
-            var shared2 = b.hotasProfile;
-            if (ReferenceEquals(shared2, ownProfile)) return "FAIL: the shared profile was not loaded";
-            if (!shared2.FlightButtons.ContainsKey("Fire secondary") || !shared2.FlightAxes.ContainsKey("Pitch") || !shared2.Virtual.ContainsKey("Right trigger"))
+            var sharedProfile = b.hotasProfile;
+            if (ReferenceEquals(sharedProfile, ownProfile)) return "FAIL: the shared profile was not loaded";
+            if (!sharedProfile.FlightButtons.ContainsKey("Fire secondary") || !sharedProfile.FlightAxes.ContainsKey("Pitch") || !sharedProfile.Virtual.ContainsKey("Right trigger"))
                 return "FAIL: bindings did not arrive";
             // The serials differ from A's, so both devices must have matched by model alone.
             if (b.hotasMatches.Count != 2 || b.hotasMatches.Any(m => m == null))
                 return "FAIL: the loaded profile did not match B's controllers by model";
             // No serial of A's or B's came along.
-            if (shared2.Devices.Any(d => d.Serial != null)) return "FAIL: a serial came along";
+            if (sharedProfile.Devices.Any(d => d.Serial != null)) return "FAIL: a serial came along";
             // B's own setup is kept as a backup.
-            string bDir = Path.GetDirectoryName(b.HotasProfilePath());
-            if (Directory.GetFiles(bDir, "fotg-hotas-profile.hotas.bak-*").Length < 1) return "FAIL: B's own profile was not kept as a backup";
+            string bProfileDir = Path.GetDirectoryName(b.HotasProfilePath());
+            if (Directory.GetFiles(bProfileDir, "fotg-hotas-profile.hotas.bak-*").Length < 1) return "FAIL: B's own profile was not kept as a backup";
             // The temp folder is fresh, so the first backup found is B's.
-            var restored = json.Deserialize<HardwareProfile>(File.ReadAllText(Directory.GetFiles(bDir, "fotg-hotas-profile.hotas.bak-*")[0]));
+            var restored = json.Deserialize<HardwareProfile>(File.ReadAllText(Directory.GetFiles(bProfileDir, "fotg-hotas-profile.hotas.bak-*")[0]));
             if (restored.FlightButtons.ContainsKey("Fire secondary")) return "FAIL: the backup is not B's own profile";
-            HardwareInspector.Validate(shared2);
+            HardwareInspector.Validate(sharedProfile);
             b.Close();
         }
         // The loaded profile is B's working profile now, and a new form over B's folder
