@@ -221,11 +221,11 @@ partial class ControllerSetup : System.Windows.Forms.Form
                     for (int i = 0; i < nativeOrder.Length; i++) caseOrder[nativeOrder[i]] = i;
                     // This is a minimal control table with a single default configuration for
                     // HotasTable to extend.
-                    string denseTable = "#ControlConfigOverride\r\n$Name: default\r\n#End\r\n";
+                    string minimalTable = "#ControlConfigOverride\r\n$Name: default\r\n#End\r\n";
                     bool overCase = nativeOrder.Length > 4;
                     string builtCase = overCase ? "needs " + nativeOrder.Length + " native slots (limit "
                         + 4 + ": Apply refuses with a clear message)"
-                        : HotasTable(denseTable, loaded, caseOrder).Length + " chars";
+                        : HotasTable(minimalTable, loaded, caseOrder).Length + " chars";
                     string mapCase = HotasMapJson(loaded);
                     report.AppendLine("apply build = " + sw.ElapsedMilliseconds + " ms; control table " + builtCase
                         + "; map " + (mapCase == null ? 0 : mapCase.Length / 1024) + " KB");
