@@ -145,8 +145,8 @@ internal static class ConfigMigration
         // so there is no RB note.
         if (notes.Count != 2) return false;
         // A second run changes nothing.
-        var note2 = new List<string>();
-        if (Migrate(config, note2) != config || note2.Count != 0) return false;
+        var secondRunNotes = new List<string>();
+        if (Migrate(config, secondRunNotes) != config || secondRunNotes.Count != 0) return false;
 
         // A config with no tap_bindings line at all gets the old tap layout.
         notes = new List<string>();
