@@ -19,7 +19,7 @@ internal partial class ControllerSetup : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
         Rows(layout, 50, 30, 34, 34, 34, 34, 34, 34, 34, 34, 38, 35, 35, 35, 52);
-        var guide = LabelText("IN FLIGHT, WITH NO WHEEL OPEN. A confirms and B cancels while a wheel is open, whatever is set here. The D-pad, Menu, sticks and triggers keep their roles.", 9, Cyan);
+        var guide = LabelText("IN FLIGHT, WITH NO WHEEL OPEN. A confirms and B cancels while a wheel is open, whatever is set here. The D-pad, Menu, sticks and triggers keep their roles.", 9, Accent);
         layout.Controls.Add(guide, 0, 0); layout.SetColumnSpan(guide, 3);
         layout.Controls.Add(LabelText("BUTTON", 9, Ink), 0, 1);
         layout.Controls.Add(LabelText("QUICK PRESS", 9, Ink), 1, 1);
@@ -104,7 +104,7 @@ internal partial class ControllerSetup : Form
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
             Rows(layout, 68, 28, 36, 36, 36, 36, 44, 52);
-            var notice = LabelText("Experimental. Axis behavior depends on the game and controller. Configure your gamepad in Flight Control. Either stick selects wheel choices.", 9, Cyan);
+            var notice = LabelText("Experimental. Axis behavior depends on the game and controller. Configure your gamepad in Flight Control. Either stick selects wheel choices.", 9, Accent);
             layout.Controls.Add(notice, 0, 0); layout.SetColumnSpan(notice, 3);
             layout.Controls.Add(LabelText("FLIGHT AXIS", 9, Ink), 0, 1);
             layout.Controls.Add(LabelText("STICK AXIS", 9, Ink), 1, 1);

@@ -216,7 +216,7 @@ internal partial class ControllerSetup : System.Windows.Forms.Form {
         Night = System.Drawing.Color.Black;
         Surface = System.Drawing.Color.FromArgb(8, 10, 7);
         Ink = System.Drawing.Color.FromArgb(247, 220, 82);
-        Cyan = System.Drawing.Color.FromArgb(249, 223, 54);
+        Accent = System.Drawing.Color.FromArgb(249, 223, 54);
         // Every entry is also in TapButtons. Y is the only tap button left out.
         HoldButtons = new string[]{"A", "B", "X", "LB", "RB", "L3", "R3"};
         AvailableActions = new ControllerSetup.MacroAction[]{new ControllerSetup.MacroAction("shields_max", "Maximum shield energy"), new ControllerSetup.MacroAction("target_nearest_enemy", "Target nearest enemy"), new ControllerSetup.MacroAction("target_enemy_subsystem", "Target enemy subsystem"), new ControllerSetup.MacroAction("match_speed", "Match target speed"), new ControllerSetup.MacroAction("balance_energy", "Balance energy"), new ControllerSetup.MacroAction("boarding_task", "Cycle boarding party task")};

@@ -34,7 +34,7 @@ internal partial class ControllerSetup : Form
     {
         b.BackColor = active ? Color.FromArgb(82, 66, 5) : Night;
         b.ForeColor = active ? Color.White : Ink;
-        b.FlatAppearance.BorderColor = active ? Cyan : Color.FromArgb(103, 87, 20);
+        b.FlatAppearance.BorderColor = active ? Accent : Color.FromArgb(103, 87, 20);
     }
     void ShowPage(bool flight, bool deck, bool buttons, bool hotas)
     {
@@ -88,11 +88,11 @@ internal partial class ControllerSetup : Form
         TargetingFrame.Apply(setup);
         setup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170)); setup.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         Rows(setup, 40, 40, -1);
-        setup.Controls.Add(LabelText("GAME FOLDER", 10, Cyan), 0, 0);
+        setup.Controls.Add(LabelText("GAME FOLDER", 10, Accent), 0, 0);
         root.Dock = DockStyle.Fill; root.BackColor = Night; root.ForeColor = Ink; root.Font = new Font("Segoe UI", 11);
         root.Leave += delegate { LoadPilots(); RefreshWheelModFolder(); };
         setup.Controls.Add(root, 1, 0);
-        setup.Controls.Add(LabelText("NATIVE PILOT", 10, Cyan), 0, 1);
+        setup.Controls.Add(LabelText("NATIVE PILOT", 10, Accent), 0, 1);
         pilots.Dock = DockStyle.Fill; pilots.DropDownStyle = ComboBoxStyle.DropDownList; pilots.FlatStyle = FlatStyle.Flat;
         pilots.BackColor = Night; pilots.ForeColor = Ink; pilots.Font = new Font("Segoe UI", 11);
         pilots.SelectedIndexChanged += delegate { LoadPilot(); };
@@ -171,7 +171,7 @@ internal partial class ControllerSetup : Form
         var visual = Grid(1, 4); flightVisual = visual;
         visual.BackColor = Surface; visual.Padding = new Padding(12); TargetingFrame.Apply(visual);
         visual.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); Rows(visual, 30, -1, 30, 48);
-        visual.Controls.Add(LabelText("01 / LIVE CONTROLLER", 10, Cyan), 0, 0);
+        visual.Controls.Add(LabelText("01 / LIVE CONTROLLER", 10, Accent), 0, 0);
         padView.Dock = DockStyle.Fill;
         padView.Selected += name => selected.Text = name.ToUpperInvariant() + "  /  " + GamepadView.Description(name);
         visual.Controls.Add(padView, 0, 1);
@@ -185,7 +185,7 @@ internal partial class ControllerSetup : Form
         tune.BackColor = Surface; tune.Padding = new Padding(12); TargetingFrame.Apply(tune);
         tune.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55)); tune.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
         Rows(tune, 30, 40, 40, 40, 40, 46, 70, -1);
-        var heading = LabelText("02 / FLIGHT RESPONSE", 10, Cyan); tune.Controls.Add(heading, 0, 0); tune.SetColumnSpan(heading, 2);
+        var heading = LabelText("02 / FLIGHT RESPONSE", 10, Accent); tune.Controls.Add(heading, 0, 0); tune.SetColumnSpan(heading, 2);
         slot.DropDownStyle = ComboBoxStyle.DropDownList;
         for (int i = 0; i < 4; i++) slot.Items.Add("Slot " + i);
         slot.SelectedIndex = 0;

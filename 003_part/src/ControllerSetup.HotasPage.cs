@@ -23,7 +23,7 @@ internal partial class ControllerSetup : Form
 
         var left = Grid(1, 5);
         Rows(left, 28, 34, -1, 76, 46); left.Margin = new Padding(0, 0, 10, 0);
-        left.Controls.Add(LabelText("01 / PICK AN ACTION, THEN PRESS A CONTROL", 10, Cyan), 0, 0);
+        left.Controls.Add(LabelText("01 / PICK AN ACTION, THEN PRESS A CONTROL", 10, Accent), 0, 0);
         hotasFilter = new TextBox { Dock = DockStyle.Fill, BackColor = Night, ForeColor = Ink, Font = new Font("Segoe UI", 11), BorderStyle = BorderStyle.FixedSingle };
         hotasFilter.TextChanged += (sender, e) => RebuildHotasList(); hotasFilter.Tag = "filter"; left.Controls.Add(hotasFilter, 0, 1);
         hotasList = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false,
@@ -48,7 +48,7 @@ internal partial class ControllerSetup : Form
         var right = Grid(1, 3);
         Rows(right, 64, -1, 46);
         var devices = Grid(1, 2); Rows(devices, 28, 34);
-        devices.Controls.Add(LabelText("02 / YOUR CONTROLLERS, LIVE", 10, Cyan), 0, 0);
+        devices.Controls.Add(LabelText("02 / YOUR CONTROLLERS, LIVE", 10, Accent), 0, 0);
         hotasDeviceBar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = false, Margin = Padding.Empty };
         // The bar is rebuilt only after a profile exists, the width is above 50 and it has changed
         // by more than 8 pixels, so small resize jitter does not rebuild it repeatedly.

@@ -23,7 +23,7 @@ internal partial class ControllerSetup : Form {
             // Rows 3 to 6 are resized by index in ReflowMacroSettings and ReflowMacroFooter, so
             // this order and these heights must stay in step with those methods.
             Rows(panel, new int[] { 34, 40, -1, 46, 46, 46, 118 });
-            macroHeading = LabelText("04 / COMMAND WHEEL  ·  MACROS ON CARDINALS / MISSION ON DIAGONALS", 12, Cyan);
+            macroHeading = LabelText("04 / COMMAND WHEEL  ·  MACROS ON CARDINALS / MISSION ON DIAGONALS", 12, Accent);
             panel.Controls.Add(macroHeading, 0, 0);
             TableLayoutPanel directionRow = Grid(4, 1);
             for(int i = 0; i < 4; i++) {
@@ -33,7 +33,7 @@ internal partial class ControllerSetup : Form {
             for(int i = 0; i < 4; i++) {
                 // The right-hand direction is drawn in cyan because these cards fill the
                 // right-hand wheel.
-                Label direction = LabelText(directions[i], 9, i == 3 ? Cyan : Ink);
+                Label direction = LabelText(directions[i], 9, i == 3 ? Accent : Ink);
                 direction.TextAlign = ContentAlignment.MiddleCenter;
                 direction.BackColor = Color.FromArgb(31, 26, 4);
                 direction.Margin = new Padding(3, 0, 3, 5);
@@ -57,7 +57,7 @@ internal partial class ControllerSetup : Form {
             typeRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 24));
             typeRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18));
             typeRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 38));
-            Label typeLabel = LabelText("WHEEL TEXT", 10, Cyan);
+            Label typeLabel = LabelText("WHEEL TEXT", 10, Accent);
             macroTypeLabel = typeLabel;
             typeLabel.TextAlign = ContentAlignment.MiddleLeft;
             typeRow.Controls.Add(typeLabel, 0, 0);
@@ -96,7 +96,7 @@ internal partial class ControllerSetup : Form {
             flightRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 24));
             flightRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 14));
             flightRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42));
-            Label axesLabel = LabelText("FLIGHT AXES", 10, Cyan);
+            Label axesLabel = LabelText("FLIGHT AXES", 10, Accent);
             macroFlightLabel = axesLabel;
             axesLabel.TextAlign = ContentAlignment.MiddleLeft;
             flightRow.Controls.Add(axesLabel, 0, 0);
@@ -143,7 +143,7 @@ internal partial class ControllerSetup : Form {
             lookRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
             lookRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 12));
             lookRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
-            Label lookLabel = LabelText("D-PAD HOLD TO LOOK", 10, Cyan);
+            Label lookLabel = LabelText("D-PAD HOLD TO LOOK", 10, Accent);
             macroLookLabel = lookLabel;
             lookLabel.TextAlign = ContentAlignment.MiddleLeft;
             lookRow.Controls.Add(lookLabel, 0, 0);
@@ -415,7 +415,7 @@ internal partial class ControllerSetup : Form {
             card.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112));
             card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             Rows(card, new int[] { 28, 42, 42, 42, -1 });
-            card.Controls.Add(LabelText("RIGHT / SLOT " + (i + 1), 11, Cyan), 0, 0);
+            card.Controls.Add(LabelText("RIGHT / SLOT " + (i + 1), 11, Accent), 0, 0);
             // The control just added at (0,0) is the slot title, which spans both columns.
             card.SetColumnSpan(card.GetControlFromPosition(0, 0), 2);
             card.Controls.Add(LabelText("HUD label", 9, Ink), 0, 1);

@@ -273,7 +273,7 @@ internal partial class ControllerSetup : Form {
     private CheckBox advancedMode = new CheckBox();
     private Control profilePage, buttonsPage, cockpitSetup;
     private Button profileTab, buttonsTab, hotasTab;
-    private static readonly Color Night = Color.FromArgb(6, 8, 11), Surface = Color.FromArgb(16, 19, 23), Ink = Color.FromArgb(224, 231, 237), Cyan = Color.FromArgb(59, 214, 238);
+    private static readonly Color Night = Color.FromArgb(6, 8, 11), Surface = Color.FromArgb(16, 19, 23), Ink = Color.FromArgb(224, 231, 237), Accent = Color.FromArgb(59, 214, 238);
     private Button modeSimple, modeAdvanced;
     private Panel contentHost;
     private TableLayoutPanel flightPage;
