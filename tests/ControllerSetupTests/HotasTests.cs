@@ -246,7 +246,7 @@ public class HotasTests : IDisposable
         string game = Game(), report = Path.Combine(temp, "probe.txt");
         using (var form = Page(game)) { Bind(form); Click(form, "APPLY TO PILOT"); }
         Joys(button: 3);
-        var bridge = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Repo, "002_part", "bin", "Debug", "WheelBridge.exe"), "--hotas-probe", game, Path.Combine(Players(game), "fotg-hotas-virtual.map"), report }.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
+        var bridge = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Repo, "WheelBridge", "bin", "Debug", "WheelBridge.exe"), "--hotas-probe", game, Path.Combine(Players(game), "fotg-hotas-virtual.map"), report }.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
         Assert.True(bridge.WaitForExit(60000));
         Assert.Equal(0, bridge.ExitCode);
         Assert.Contains("connected=True buttons=4096", File.ReadAllText(report));
